@@ -1,10 +1,78 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SMKCOM;
+using System;
+using System.IO;
 using System.Reflection;
 
 namespace TelviRel
 {
+    /// <summary>
+    /// The JSON configuration used by socrates and its handlers.
+    /// </summary>
+    public partial class socratesConfig
+    {
+        string pathJSON = ".\\Data\\socrates.json";
+
+        public string sessionBegin_serviceName = "";
+        public string sessionEnd_serviceName = "";
+        public string exerciseInfo_serviceName = "";
+        public string simulatorSceneries_serviceName = "";
+        public string simulatorVehicles_serviceName = "";
+        public string centerSimulators_serviceName = "";
+        public string centerStudents_serviceName = "";
+        public string centerExercises_serviceName = "";
+        public string centerSessions_serviceName = "";
+        public string createMissionID_ServiceName = "";
+
+        /// <summary>
+        /// Ruta del archivo SQLite de la base de datos de Helios
+        /// </summary>
+        public string heliosDatabase = "";
+
+        /// <summary>
+        /// Loads socrates.json into SocratesRawConfig and copies each value into the field of the
+        /// same name. A missing or unreadable file is logged and the defaults stay.
+        /// </summary>
+        public socratesConfig()
+        {
+            log.Info(logLoc, "[0] Cargando archivo de configuración socrates.json...");
+            if (!File.Exists(pathJSON))
+            {
+                log.Error(logLoc, "Error! Archivo de configuración no encontrado");
+                return;
+            }
+            try
+            {
+                SocratesRawConfig raw = JsonConvert.DeserializeObject<SocratesRawConfig>(File.ReadAllText(pathJSON));
+                foreach (PropertyInfo p in typeof(SocratesRawConfig).GetProperties())
+                {
+                    FieldInfo field = typeof(socratesConfig).GetField(p.Name);
+                    object v = p.GetValue(raw);
+                    // Same rule as FTPSettings.Merge: null and int zero count as unset.
+                    if (field == null || v == null || (v is int i && i == 0)) continue;
+                    field.SetValue(this, v);
+                }
+
+                FTPSettings ftp = new FTPSettings { dir = FTP_dir, host = FTP_host, user = FTP_user, pass = FTP_pass, passive = FTP_passive, transferType = FTP_TransferType, useBinary = FTP_UseBinary, keepAlive = FTP_KeepAlive, chunkSize = FTP_chukSize };
+                ftp.Merge(raw.FTP);
+                FTP_dir = ftp.dir;
+                FTP_host = ftp.host;
+                FTP_user = ftp.user;
+                FTP_pass = ftp.pass;
+                FTP_passive = ftp.passive;
+                FTP_TransferType = ftp.transferType;
+                FTP_UseBinary = ftp.useBinary;
+                FTP_KeepAlive = ftp.keepAlive;
+                FTP_chukSize = ftp.chunkSize;
+            }
+            catch (Exception ex)
+            {
+                log.Error(logLoc, "Error al realizar la carga de la configuración: " + ex.Message);
+            }
+        }
+    }
+
     /// <summary>
     /// Property names match the configuration JSON keys one to one, so renaming one breaks its
     /// binding.

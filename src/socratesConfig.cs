@@ -9,7 +9,7 @@ namespace TelviRel
     /// <summary>
     /// Clase @socratesConfig
     /// </summary>
-    public class socratesConfig
+    public partial class socratesConfig
     {
 
         /// <summary>

@@ -1,0 +1,14 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- LOGIN_REQUEST, with the student's RES_ fields, to the SOAP envelope of the login5 operation: the request's elements go into the body as they are. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:SOAP-ENV="http://schemas.xmlsoap.org/soap/envelope/" xmlns:tns="urn:socratesWSDL">
+  <xsl:output method="xml" encoding="utf-8"/>
+  <xsl:template match="/*">
+    <SOAP-ENV:Envelope>
+      <SOAP-ENV:Body>
+        <tns:login5>
+          <xsl:copy-of select="*"/>
+        </tns:login5>
+      </SOAP-ENV:Body>
+    </SOAP-ENV:Envelope>
+  </xsl:template>
+</xsl:stylesheet>

@@ -89,21 +89,26 @@ namespace SMKCOM
             {
                 if (!File.Exists(file))
                 {
-                    using (SqliteConnection conn = new SqliteConnection("Data Source=" + file))
-                    using (SqliteCommand command = new SqliteCommand("PRAGMA journal_mode=WAL;" + File.ReadAllText(Path.Combine(folder, "socrates.sql")), conn))
+                    using (SqliteConnection conn = new SqliteConnection(connectionString(file)))
+                    using (SqliteCommand schema = new SqliteCommand(File.ReadAllText(Path.Combine(folder, "socrates.sql")), conn))
                     {
                         conn.Open();
-                        command.ExecuteNonQuery();
+                        schema.ExecuteNonQuery();
                     }
                 }
             }
-            SqliteConnection connection = new SqliteConnection("Data Source=" + file);
+            SqliteConnection connection = new SqliteConnection(connectionString(file));
             connection.Open();
             using (SqliteCommand timeout = new SqliteCommand("PRAGMA busy_timeout=10000;", connection))
             {
                 timeout.ExecuteNonQuery();
             }
             return connection;
+        }
+
+        private static string connectionString(string file)
+        {
+            return "Data Source=" + file + ";Journal Mode=WAL";
         }
     }
 }

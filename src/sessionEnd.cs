@@ -86,7 +86,7 @@ namespace TelviRel
             int value;
             // Only an optional leading sign is allowed, so "12" and "-3" pass but " 12", "1.5",
             // "1e3" and null fail. This stops a SESSION_ID from the request carrying path
-            // characters into "Temp\\telemetry_" + id.
+            // characters into ".\\Temp\\telemetry_" + id.
             return sessionId != null && int.TryParse(sessionId, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
 
@@ -290,9 +290,9 @@ namespace TelviRel
                 {
                     // The id is checked before it is joined into the relative Temp path. A
                     // non-numeric id is handled the same as a missing file.
-                    if (isNumericSessionId(sessionId) && File.Exists("Temp\\telemetry_" + sessionId + ".smkt"))
+                    if (isNumericSessionId(sessionId) && File.Exists(".\\Temp\\telemetry_" + sessionId + ".smkt"))
                     {
-                        string telemetry = File.ReadAllText("Temp\\telemetry_" + sessionId + ".smkt");
+                        string telemetry = File.ReadAllText(".\\Temp\\telemetry_" + sessionId + ".smkt");
                         log.Info(logLoc, "Archivo de telemetria encontrado");
                         // Lo insertamos en el XML de request y calculamos el checksum
                         log.Info(logLoc, "Se añade la telemetría al XML de request");
@@ -308,7 +308,7 @@ namespace TelviRel
                         XmlNode telemetryCksElement = (telemetryxmlDoc.CreateNode(XmlNodeType.Element, "TELEMETRY_CHECKSUM", null) as XmlNode);
                         // The checksum is computed over the file on disk, not the string read
                         // above. The two match only if the file is not changed in between.
-                        telemetryCksElement.InnerText = UTIL.CalculateMD5("Temp\\telemetry_" + sessionId + ".smkt");
+                        telemetryCksElement.InnerText = UTIL.CalculateMD5(".\\Temp\\telemetry_" + sessionId + ".smkt");
                         element.AppendChild(telemetryCksElement.Clone());
 
                         // On any failure the request stays as it was before this block, and the
@@ -431,11 +431,11 @@ namespace TelviRel
                                 // File.Copy without overwrite throws if the .csv already exists.
                                 // The .smkt is then kept, because the delete is nested inside the
                                 // copy's success.
-                                File.Copy("Temp\\telemetry_" + sessionId + ".smkt", "C:\\Telemetry\\telemetry_" + sessionId + ".csv");
+                                File.Copy(".\\Temp\\telemetry_" + sessionId + ".smkt", "C:\\Telemetry\\telemetry_" + sessionId + ".csv");
                                 log.Info(logLoc, "Telemetría copiada correctamente a C:\\Telemetry");
                                 try
                                 {
-                                    File.Delete("Temp\\telemetry_" + sessionId + ".smkt");
+                                    File.Delete(".\\Temp\\telemetry_" + sessionId + ".smkt");
                                     log.Info(logLoc, "Telemetria borrada correctamente");
                                 }
                                 catch (Exception ee)
@@ -527,9 +527,9 @@ namespace TelviRel
             {
                 try
                 {
-                    if (isNumericSessionId(sessionId) && File.Exists("Temp\\telemetry_" + sessionId + ".smkt"))
+                    if (isNumericSessionId(sessionId) && File.Exists(".\\Temp\\telemetry_" + sessionId + ".smkt"))
                     {
-                        string telemetry = File.ReadAllText("Temp\\telemetry_" + sessionId + ".smkt");
+                        string telemetry = File.ReadAllText(".\\Temp\\telemetry_" + sessionId + ".smkt");
 
                         // The values are concatenated without XML escaping, so telemetry or ids
                         // containing '<' or '&' produce a malformed envelope.
@@ -556,11 +556,11 @@ namespace TelviRel
                                 log.Info(logLoc, "La telemetría se ha guardado correctamente");
                                 try
                                 {
-                                    File.Copy("Temp\\telemetry_" + sessionId + ".smkt", "C:\\Telemetry\\telemetry_" + sessionId + ".csv");
+                                    File.Copy(".\\Temp\\telemetry_" + sessionId + ".smkt", "C:\\Telemetry\\telemetry_" + sessionId + ".csv");
                                     log.Info(logLoc, "Telemetría copiada correctamente a C:\\Telemetry");
                                     try
                                     {
-                                        File.Delete("Temp\\telemetry_" + sessionId + ".smkt");
+                                        File.Delete(".\\Temp\\telemetry_" + sessionId + ".smkt");
                                         log.Info(logLoc, "Telemetria borrada correctamente");
                                     }
                                     catch (Exception ee)

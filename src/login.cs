@@ -38,7 +38,8 @@ namespace TelviRel
         }
         /// <summary>
         /// Runs on its own thread when an initial login is detected. First it processes the batch,
-        /// then it starts the exercise download manager. swType is received but not passed on.
+        /// then it starts the exercise download manager, and last it fetches the vehicle data for
+        /// swType.
         /// </summary>
         public void executeBatch(string hwid, string serialNumber, string swType)
         {
@@ -49,6 +50,9 @@ namespace TelviRel
             downloadManager download = new downloadManager(config);
             log.Info(logLoc, "Se lanza el proceso de gestión de descarga de ejercicios");
             download.launchDownloadManager(hwid, serialNumber);
+
+            log.Info(logLoc, "Se lanza el proceso de obtención de los datos de los vehículos");
+            new vehicleData(config).getVehicleData(hwid, serialNumber, swType);
         }
         /// <summary>
         /// Adds the student fields from the main server's response to the request and sends it to

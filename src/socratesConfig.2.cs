@@ -26,11 +26,6 @@ namespace TelviRel
         public string createMissionID_ServiceName = "";
 
         /// <summary>
-        /// Ruta del archivo SQLite de la base de datos de Helios
-        /// </summary>
-        public string heliosDatabase = "";
-
-        /// <summary>
         /// Loads socrates.json into SocratesRawConfig and copies each value into the field of the
         /// same name. A missing or unreadable file is logged and the defaults stay.
         /// </summary>

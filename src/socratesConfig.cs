@@ -284,6 +284,11 @@ namespace TelviRel
         public string socratesDK_forced = "false";
 
         /// <summary>
+        /// Ruta del archivo SQLite de la base de datos de Helios
+        /// </summary>
+        public string heliosDatabase = "";
+
+        /// <summary>
         /// Constructor de la clase que lee la configuración desde los archivos @socrates.xml, @socrates-local.xml y @socratesLogs.xml
         /// </summary>
         /// <param name="softwareType">Tipo de software</param>
@@ -391,6 +396,11 @@ namespace TelviRel
                             {
                                 vehicleData_serviceName = xmlnode.InnerText;
                                 vehicleData_serviceName_socrates = xmlnode.InnerText;
+                            }
+
+                            if (heliosDatabase == "" && xmlnode.Name == "heliosDatabase")
+                            {
+                                heliosDatabase = xmlnode.InnerText;
                             }
 
                             if (FTP_dir == "" && xmlnode.Name == "FTP_dir")

@@ -10,6 +10,7 @@ namespace TelviRel.Tests
         [InlineData("{}", "EMPTY")]
         [InlineData("{\"GET_WEATHER_REQUEST\":{}}", "UNKNOWN")]
         [InlineData("{\"GET_SCENERIES_REQUEST\":{\"SERIAL_NUMBER\":\"SN-0001\"}}", "504")]
+        [InlineData("{\"SESSION_BEGIN_REQUEST\":{\"EXERCISE_ID\":\"primero\"}}", "SERVER_ERROR")]
         public void JsonErrorsComeBackAsJson(string request, string code)
         {
             using (new Workspace(startServer: false))

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using TrainingServerStub;
 using Xunit;
@@ -41,9 +42,25 @@ namespace TelviRel.Tests
             return SMKCOM.database.executeScalar(sql);
         }
 
-        public int Received(string start)
+        /// <summary>How many lines of the plug-in's log hold this text.</summary>
+        public int Logged(string text)
         {
-            lock (Server.Requests) return Server.Requests.FindAll(r => r.StartsWith(start)).Count;
+            string log = Path.Combine(Folder, "Logs", "socratesSOAP.log");
+            if (!File.Exists(log)) return 0;
+            using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split('\n').Count(line => line.Contains(text));
+        }
+
+        /// <summary>Waits until the background work of the n-th initial login has stored its vehicles.</summary>
+        public void WaitForBackgroundWork(int n)
+        {
+            WaitFor(() => Logged("Vehiculos guardados en la base de datos") >= n);
+        }
+
+        /// <summary>How many requests the server received at this path and SOAPAction holding this text.</summary>
+        public int Received(string start, string text = "")
+        {
+            lock (Server.Requests) return Server.Requests.FindAll(r => r.StartsWith(start) && r.Contains(text)).Count;
         }
 
         /// <summary>Waits for background work to show its effect; fails the test after 30 s.</summary>

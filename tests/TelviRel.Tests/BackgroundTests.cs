@@ -19,9 +19,9 @@ namespace TelviRel.Tests
                 Assert.Equal("-1", Field(plugin.sendSOAPMessage(SessionBegin()), "SESSION_ID"));
                 Assert.Equal("OK. 404", Field(plugin.sendSOAPMessage(SessionEnd("-1")), "RETURN_MESSAGE"));
                 Assert.Equal("-2", Field(plugin.sendSOAPMessage(SessionBegin()), "SESSION_ID"));
-                Assert.Equal("3", ws.Scalar("select status from sessions where session_id=" + endFailed));
-                Assert.Equal("4", ws.Scalar("select status from sessions where session_id=-1"));
-                Assert.Equal("0", ws.Scalar("select status from sessions where session_id=-2"));
+                Assert.Equal("3", ws.Scalar("select status from sessions where session_id=@value", endFailed));
+                Assert.Equal("4", ws.Scalar("select status from sessions where session_id=@value", -1));
+                Assert.Equal("0", ws.Scalar("select status from sessions where session_id=@value", -2));
 
                 ws.Server.Start();
                 plugin.sendSOAPMessage(Login());

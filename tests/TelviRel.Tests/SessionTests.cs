@@ -18,8 +18,8 @@ namespace TelviRel.Tests
                 string id = Field(reply, "SESSION_ID");
                 Assert.Equal("0", Field(reply, "RETURN_CODE"));
                 Assert.True(int.Parse(id) > 5000);
-                Assert.Equal("1", ws.Scalar("select status from sessions where session_id=" + id));
-                Assert.Equal("TM", ws.Scalar("select pf_type from pf_types where id_session=" + id));
+                Assert.Equal("1", ws.Scalar("select status from sessions where session_id=@value", id));
+                Assert.Equal("TM", ws.Scalar("select pf_type from pf_types where id_session=@value", id));
 
                 plugin.sendSOAPMessage(Login("<STUDENT_CPF>55566677788</STUDENT_CPF>"));
                 Assert.Equal("9001", Field(plugin.sendSOAPMessage(SessionBegin(201)), "SESSION_ID"));
@@ -34,7 +34,7 @@ namespace TelviRel.Tests
                 socratesSOAP plugin = new socratesSOAP();
                 Assert.Equal("-1", Field(plugin.sendSOAPMessage(SessionBegin()), "SESSION_ID"));
                 Assert.Equal("-2", Field(plugin.sendSOAPMessage(SessionBegin()), "SESSION_ID"));
-                Assert.Equal("0", ws.Scalar("select status from sessions where session_id=-2"));
+                Assert.Equal("0", ws.Scalar("select status from sessions where session_id=@value", -2));
             }
         }
 
@@ -50,13 +50,13 @@ namespace TelviRel.Tests
                 string reply = plugin.sendSOAPMessage(SessionEnd(sent));
                 Assert.Equal("0", Field(reply, "RETURN_CODE"));
                 Assert.Equal(sent, Field(reply, "SESSION_ID"));
-                Assert.Equal("0", ws.Scalar("select count(*) from sessions where session_id=" + sent));
+                Assert.Equal("0", ws.Scalar("select count(*) from sessions where session_id=@value", sent));
 
                 Assert.Equal("OK. 404", Field(plugin.sendSOAPMessage(SessionEnd("-7")), "RETURN_MESSAGE"));
 
                 ws.Server.Stop();
                 Assert.Equal("OK. 402", Field(plugin.sendSOAPMessage(SessionEnd(kept)), "RETURN_MESSAGE"));
-                Assert.Equal("3", ws.Scalar("select status from sessions where session_id=" + kept));
+                Assert.Equal("3", ws.Scalar("select status from sessions where session_id=@value", kept));
             }
         }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Mono.Data.Sqlite;
 using TrainingServerStub;
 using Xunit;
 
@@ -37,9 +38,17 @@ namespace TelviRel.Tests
             if (startServer) Server.Start();
         }
 
-        public string Scalar(string sql)
+        /// <summary>The first column of the first row of sql on the plug-in's database, with @value bound.</summary>
+        public string Scalar(string sql, object value = null)
         {
-            return SMKCOM.database.executeScalar(sql);
+            new SMKCOM.database().connectDatabase();
+            using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(Folder, "Data", "socrates.db") + ";Journal Mode=WAL"))
+            using (SqliteCommand command = new SqliteCommand(sql, conn))
+            {
+                command.Parameters.AddWithValue("@value", value);
+                conn.Open();
+                return Convert.ToString(command.ExecuteScalar());
+            }
         }
 
         /// <summary>How many lines of the plug-in's log hold this text.</summary>

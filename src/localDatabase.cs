@@ -118,7 +118,7 @@ namespace TelviRel
 
                     //Update the orginal xml request
                     response = xmlDoc.OuterXml;
-                    log.Info(logLoc, "Insertados datos en el request: " + response);
+                    log.Info(logLoc, "Insertados datos en el request: " + socratesSOAP.hideCredentials(response));
                 }
             }
             else

@@ -11,8 +11,8 @@ namespace TelviRel
     /// <summary>
     /// Handles one simulator login request: it can reuse a locally stored login, forward the
     /// request over SOAP, save accepted results, mirror the request to a secondary server and fall
-    /// back to an offline answer. The fields sendToServer, isLoginInitial, returnCode and logLoc
-    /// are instance state, and nothing in this class sets them back, so their values carry over
+    /// back to an offline answer. The fields sendToServer, isLoginInitial and returnCode are
+    /// instance state, and nothing in this class sets them back, so their values carry over
     /// between calls on the same instance.
     /// </summary>
     class login
@@ -60,9 +60,10 @@ namespace TelviRel
         /// </summary>
         public void sendToSocrates(string xmlOut, string responseOriginal)
         {
-            // This changes logLoc for the whole instance, so any later log line from this object
-            // uses the thread tag.
-            logLoc = "socrateSOAP.LoginThread";
+            // The thread's own log location and stopwatch, so the calling thread's log lines and
+            // timings are not changed by the mirror.
+            string logLoc = "socrateSOAP.LoginThread";
+            Stopwatch stopW = new Stopwatch();
             string response = "";
             try
             {
@@ -120,16 +121,18 @@ namespace TelviRel
                     // login4.xsl.
                     xslFullPath = config.dataDir_principal + "\\login4dk.xsl";
                     xmlOut = XML.buildSOAPMessage(xmlOut, xslFullPath, "utf-8");
-                    this.log.Info(this.logLoc, "Parseado toSOAP realizado con archivo: " + xslFullPath);
+                    log.Info(logLoc, "Parseado toSOAP realizado con archivo: " + xslFullPath);
                 }
                 catch (Exception e)
                 {
-                    this.log.Error(this.logLoc, "Error al parsear el archivo request: " + e.Message);
+                    log.Error(logLoc, "Error al parsear el archivo request: " + e.Message);
                     response = "<?xml version=\"1.0\" encoding=\"utf-8\"?><LOGIN_RESPONSE><RETURN_CODE>201</RETURN_CODE><RETURN_MESSAGE>Error al parsear el archivo</RETURN_MESSAGE></LOGIN_RESPONSE>";
                     response = goToOffline(xmlOut, xmlOut);
+                    // Sin mensaje SOAP no se envía nada al servidor secundario
+                    return;
                 }
 
-                this.log.Info(this.logLoc, "Enviando request al servidor...: " + xmlOut);
+                log.Info(logLoc, "Enviando request al servidor...: " + socratesSOAP.hideCredentials(xmlOut));
                 log.Info(logLoc, "Dirección de SocratesDK: " + config.socratesDK_url);
                 stopW.Reset();
                 stopW.Start();
@@ -138,10 +141,12 @@ namespace TelviRel
                 response = SMKCOM.SOAP.performSOAPOperation(xmlOut, config.login_serviceName, config.socratesDK_url, config.timeout_principal);
                 stopW.Stop();
 
-                this.log.Info(this.logLoc, "Respuesta del servidor: " + response);
-                this.log.Info(this.logLoc, "Tiempo de respuesta del servidor: " + stopW.Elapsed.ToString());
+                log.Info(logLoc, "Respuesta del servidor: " + response);
+                log.Info(logLoc, "Tiempo de respuesta del servidor: " + stopW.Elapsed.ToString());
 
-                returnCode = SMKCOM.XML.getElement(response, "RETURN_CODE");
+                // Local to the mirror, so the main thread's returnCode field keeps the main
+                // server's code.
+                string returnCode = SMKCOM.XML.getElement(response, "RETURN_CODE");
                 string returnMessage = SMKCOM.XML.getElement(response, "RETURN_MESSAGE");
                 string responseStudentID = SMKCOM.XML.getElement(response, "STUDENT_ID");
                 string responseSessionID = SMKCOM.XML.getElement(response, "SESSION_ID");
@@ -201,16 +206,17 @@ namespace TelviRel
 
             string swType_request = SMKCOM.XML.getElement(request, "SW_TYPE");
 
-            log.Info(logLoc, "BIO ALUMNO: " + BIO);
-            log.Info(logLoc, "BIO INSTRUCTOR: " + BIO_INSTRUCTOR);
-            log.Info(logLoc, "CODE ALUMNO: " + CPF);
-            log.Info(logLoc, "CODE INSTRUCTOR: " + CPF_INSTRUCTOR);
-            log.Info(logLoc, "CIP ALUMNO: " + CIP);
-            log.Info(logLoc, "CIP INSTRUCTOR: " + CIP_INSTRUCTOR);
+            // Credentials are logged only as given (***) or not.
+            log.Info(logLoc, "BIO ALUMNO: " + socratesSOAP.hideCredential(BIO));
+            log.Info(logLoc, "BIO INSTRUCTOR: " + socratesSOAP.hideCredential(BIO_INSTRUCTOR));
+            log.Info(logLoc, "CODE ALUMNO: " + socratesSOAP.hideCredential(CPF));
+            log.Info(logLoc, "CODE INSTRUCTOR: " + socratesSOAP.hideCredential(CPF_INSTRUCTOR));
+            log.Info(logLoc, "CIP ALUMNO: " + socratesSOAP.hideCredential(CIP));
+            log.Info(logLoc, "CIP INSTRUCTOR: " + socratesSOAP.hideCredential(CIP_INSTRUCTOR));
             log.Info(logLoc, "ID ALUMNO: " + STUDENT_ID);
             log.Info(logLoc, "ID INSTRUCTOR: " + INSTRUCTOR_ID);
-            log.Info(logLoc, "EMAIL ALUMNO: " + STUDENT_EMAIL);
-            log.Info(logLoc, "EMAIL INSTRUCTOR: " + INSTRUCTOR_EMAIL);
+            log.Info(logLoc, "EMAIL ALUMNO: " + socratesSOAP.hideCredential(STUDENT_EMAIL));
+            log.Info(logLoc, "EMAIL INSTRUCTOR: " + socratesSOAP.hideCredential(INSTRUCTOR_EMAIL));
             log.Info(logLoc, "SW TYPE: " + swType_request);
 
             xmlOut = String.Empty;
@@ -227,7 +233,7 @@ namespace TelviRel
                 db.cleanSessionID(); // se limpia el campo de session de la tabla login por si quedara alguno
                 response = db.checkLoginData(config, request);
 
-                log.Info(logLoc, response);
+                log.Info(logLoc, socratesSOAP.hideCredentials(response));
                 isLoginInitial = true;
                 // A background thread does not keep the process alive, so batch sending and
                 // downloads may stop when the host exits. The thread runs alongside the login and
@@ -291,9 +297,11 @@ namespace TelviRel
                     response = goToOffline(request, xmlOut);
                 }
 
+                // Sin mensaje SOAP no se envía nada y se mantiene la respuesta offline
+                if (xmlOut != String.Empty)
                 try
                 {
-                    this.log.Info(this.logLoc, "Enviando request al servidor...: " + xmlOut);
+                    this.log.Info(this.logLoc, "Enviando request al servidor...: " + socratesSOAP.hideCredentials(xmlOut));
                     stopW.Reset();
                     stopW.Start();
                     response = SMKCOM.SOAP.performSOAPOperation(xmlOut, config.login_serviceName, config.endPoint_principal, config.timeout_principal);
@@ -394,10 +402,13 @@ namespace TelviRel
                 // The request is mirrored only when the main endpoint is not on the primary
                 // service domain, or when socratesDK_forced is exactly the string "true". The
                 // mirror runs on a background thread, so its result never reaches the simulator.
+                // It gets the request and the server's reply as they are now, not as later lines
+                // change them.
                 if (config.endPoint_principal.Contains(".fenbeto.com") == false || config.socratesDK_forced == "true")
                 {
                     log.Info(logLoc, "Abriendo hilo para el envío del request a Socrates");
-                    Thread socratesExecution = new Thread(() => sendToSocrates(request, response)) { IsBackground = true };
+                    string requestMirror = request, responseMirror = response;
+                    Thread socratesExecution = new Thread(() => sendToSocrates(requestMirror, responseMirror)) { IsBackground = true };
                     socratesExecution.Start();
                 }
             }
@@ -456,8 +467,8 @@ namespace TelviRel
             if (CPF == "false") CPF = ""; // Operación implícita para mactimar si viene "false" desde el simulador
 
             log.Info(logLoc, "Se comienza el proceso para devolver respuesta offline");
-            log.Info(logLoc, "Bio: " + BIO);
-            log.Info(logLoc, "CPF: " + CPF);
+            log.Info(logLoc, "Bio: " + socratesSOAP.hideCredential(BIO));
+            log.Info(logLoc, "CPF: " + socratesSOAP.hideCredential(CPF));
 
             // Se comprueba si la petición es de login3, directamente se realiza la respuesta 77, y si es login4 se realiza aquí
             if (BIO != "" && CPF == "")

@@ -31,9 +31,7 @@ namespace TelviRel
             if (db.logoutUser())
             {
                 log.Info(logLoc,"Sesión de usuario cerrada correctamente");
-                // The declared encoding reads "utf - 8" with spaces, which differs from the
-                // "utf-8" used in sessionBegin.
-                response = "<?xml version=\"1.0\" encoding=\"utf - 8\" ?>" +
+                response = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>" +
                     "<LOGOUT_RESPONSE>" +
                         "<RETURN_CODE>0</RETURN_CODE>" +
                         "<RETURN_MESSAGE>logout realizado correctamente</RETURN_MESSAGE>" +

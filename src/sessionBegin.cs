@@ -33,9 +33,10 @@ namespace TelviRel
         /// </summary>
         public void sendToSocrates(string xmlOut, string responseOriginal)
         {
-            // Overwrites the shared logLoc field, so later log lines from the calling thread may
-            // carry this label too.
-            logLoc = "socrateSOAP.sessionBeginThread";
+            // The thread's own log location and stopwatch, so the calling thread's log lines and
+            // timings are not changed by this one.
+            string logLoc = "socrateSOAP.sessionBeginThread";
+            System.Diagnostics.Stopwatch stopW = new System.Diagnostics.Stopwatch();
             string response = "";
             string xslFile = "";
             
@@ -59,20 +60,22 @@ namespace TelviRel
                 // Replaces the 203 document assigned just above, so that document is never
                 // returned.
                 response = this.goToOffline(0);
+                // Sin mensaje SOAP no se envía nada al servidor secundario
+                return;
             }
 
             try
             {
                 log.Info(logLoc,"Enviando request al servidor...: " + xmlOut);
                 log.Info(logLoc,"Dirección de SocratesDK: "+this.config.socratesDK_url);
-                this.stopW.Reset();
-                this.stopW.Start();
+                stopW.Reset();
+                stopW.Start();
 
                 response = SOAP.performSOAPOperation(xmlOut,this.config.begin_serviceName,this.config.socratesDK_url , this.config.timeout_principal);
 
-                this.stopW.Stop();
+                stopW.Stop();
                 log.Info(logLoc,"Respuesta del servidor: " + response);
-                log.Info(logLoc,"Tiempo de respuesta del servidor: " + this.stopW.Elapsed.ToString());
+                log.Info(logLoc,"Tiempo de respuesta del servidor: " + stopW.Elapsed.ToString());
             }
             catch (Exception e)
             {
@@ -106,8 +109,7 @@ namespace TelviRel
                 // Comprobar si lo que se está enviando son datos de estudiante
                 ALUMN_BIO = XML.getElement(request, "STUDENT_BIO");
             }
-            // A missing BIO becomes "", so the ALUMN_BIO == "false" branch below can only run when
-            // both lookups return null.
+            // A missing BIO becomes "", and the student ID is then taken from the local store below.
             if (ALUMN_BIO == "false") ALUMN_BIO = "";
                        
             String ALUMN_CPF = XML.getElement(request, "ALUMN_CPF");
@@ -151,7 +153,7 @@ namespace TelviRel
            
             // Appends a new STUDENT_ID element rather than replacing one, so a request that
             // already has one would end up with two.
-            if (ALUMN_BIO == "false")
+            if (ALUMN_BIO == "")
             {
                 // Obtener de bases de datos el valor de student ID
                 log.Info(logLoc, "Se obtiene el ID de alumno de la base de datos local");
@@ -207,7 +209,7 @@ namespace TelviRel
             }
             catch (Exception e)
             {
-                log.Error(logLoc, "Error al comprobar si hay un identificador en la base de datos local");
+                log.Error(logLoc, "Error al comprobar si hay un identificador en la base de datos local: " + e.Message);
             }
 
 
@@ -262,12 +264,13 @@ namespace TelviRel
                     + "<RETURN_MESSAGE>Error al parsear el archivo</RETURN_MESSAGE>"
                     + "</SESSION_BEGIN_RESPONSE>";
 
-                // When parsing fails, xmlOut stays "", yet the send below is still attempted. A
-                // failed send replaces this offline response with another one.
+                // When parsing fails, xmlOut stays "" and the send below is skipped, so this
+                // offline response stays.
                 response = this.goToOffline(0);
             }
             
-            // Envío al servidor principal
+            // Envío al servidor principal, sólo con el mensaje SOAP construido
+            if (xmlOut != "")
             try
             {
                 log.Info(logLoc,"Enviando request al servidor...: " + xmlOut);
@@ -433,9 +436,8 @@ namespace TelviRel
         /// </summary>
         public void sendBeginSocrates(int sessionIDoriginal, string request_xml, string request_soap)
         {
-            // Changes the shared logLoc field, so any later logging by this instance uses this
-            // label.
-            logLoc = "socratesSOAP.sessionBegin[Socrates]";
+            // Its own log location, so the caller's later log lines keep theirs.
+            string logLoc = "socratesSOAP.sessionBegin[Socrates]";
             log.Info(logLoc,"Envío del session_begin a Socrates comenzado");
 
             string response;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using System.Threading;
+using System.Security;
 using SMKCOM;
 
 namespace TelviRel
@@ -10,8 +11,7 @@ namespace TelviRel
     /// <summary>
     /// Ends a session: enriches the SESSION_END_REQUEST XML, sends it by SOAP to the main endpoint,
     /// optionally mirrors it to Socrates DK on background threads, and records the outcome in the
-    /// local database. The Stopwatch and logLoc fields are shared by the worker threads and the
-    /// caller.
+    /// local database. The worker threads keep their own stopwatch and log location.
     /// </summary>
     class sessionEnd
     {
@@ -97,9 +97,10 @@ namespace TelviRel
         /// <param name="responseOriginal">Response original del servidor</param>
         public void sendToSocrates(string xmlOut, string responseOriginal)
         {
-            // logLoc is an instance field, so this change also shows up in log lines of
-            // processSessionEnd still running on the other thread.
-            logLoc = "socrateSOAP.sessionEndThread";
+            // The thread's own log location and stopwatch, so processSessionEnd, still running on
+            // the other thread, keeps its labels and timings.
+            string logLoc = "socrateSOAP.sessionEndThread";
+            System.Diagnostics.Stopwatch stopW = new System.Diagnostics.Stopwatch();
             string responseSocrates = "";
 
             //create Soap API header
@@ -108,21 +109,20 @@ namespace TelviRel
             try
             {
                 xslToSoapHeaderURL = config.dataDir_principal + "\\session_end4.xsl";
-                // xmlOut is rewritten in place. If the transform throws, the raw, untransformed
-                // request is still posted below.
+                // xmlOut is rewritten in place. If the transform throws, nothing is posted.
                 xmlOut = XML.buildSOAPMessage(xmlOut, xslToSoapHeaderURL, "utf-8");
                 log.Info(logLoc, "Parseado toSOAP realizado");
             }
             catch (Exception ee)
             {
                 log.Error(logLoc, "Error al parsear el archivo request: " + ee.Message);
-                // This canned reply is overwritten by the send below whenever the send returns. It
-                // only survives if that send throws too.
                 responseSocrates = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                         "<SESSION_END_RESPONSE>" +
                         "<RETURN_CODE>0</RETURN_CODE>" +
                         "<RETURN_MESSAGE>OK. 401</RETURN_MESSAGE>" +
                         "</SESSION_END_RESPONSE>";
+                // Sin mensaje SOAP no se envía nada al servidor secundario
+                return;
             }
 
             try
@@ -152,8 +152,9 @@ namespace TelviRel
         public void sendToSocratesTelemetry(string requestTelemetry, string responseOriginal)
         {
             // Fire-and-forget telemetry mirror. The request is already a full SOAP envelope, so no
-            // XSL step is applied.
-            logLoc = "socrateSOAP.sessionEndTelemetryThread";
+            // XSL step is applied. The thread keeps its own log location and stopwatch.
+            string logLoc = "socrateSOAP.sessionEndTelemetryThread";
+            System.Diagnostics.Stopwatch stopW = new System.Diagnostics.Stopwatch();
 
             string responseTelemetrySocrates = "";
 
@@ -205,8 +206,8 @@ namespace TelviRel
             {
                 stBio = XML.getElement(request, "STUDENT_BIO");
             }
-            // A "false" marker is turned into an empty string, but null (tag absent in both names)
-            // stays null.
+            // A missing BIO ("false") becomes "", and the student ID is then taken from the local
+            // store below.
             if (stBio == "false") stBio = "";
             string stCode = XML.getElement(request, "ALUMN_CPF");
             if (stCode == "false" || stCode == null)
@@ -264,7 +265,7 @@ namespace TelviRel
             string xmlSoap = string.Empty;
 
 
-            if (stBio == "false")
+            if (stBio == "")
             {
                 log.Info(logLoc, "Se obtiene el ID de alumno de la base de datos local");
                 database.connectDatabase();
@@ -382,16 +383,16 @@ namespace TelviRel
                 log.Info(logLoc, "Instructor XML: " + request);
                 //create Soap API header
                 string xslToSoapHeaderURL = config.dataDir_principal + "\\session_end4.xsl";
-                // xmlSoap stays empty if this throws. The empty string is then what gets posted
-                // and stored below.
+                // xmlSoap stays empty if this throws. Nothing is then posted, and the 401 reply
+                // below is kept.
                 xmlSoap = XML.buildSOAPMessage(request, xslToSoapHeaderURL, "utf-8");
                 log.Info(logLoc, "Parseado toSOAP realizado");
             }
             catch (Exception ee)
             {
                 log.Error(logLoc, "Error al parsear el archivo request: " + ee.Message);
-                // This fallback reply is discarded when the send below runs. It is kept only for
-                // ids of 0 or less, and even then it is replaced by the "404" reply.
+                // Kept for positive ids, as the send below is skipped. For ids of 0 or less it is
+                // replaced by the "404" reply.
                 response = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                         "<SESSION_END_RESPONSE>" +
                         "<RETURN_CODE>0</RETURN_CODE>" +
@@ -402,6 +403,8 @@ namespace TelviRel
             // Enviamos el end_session sólo si el identificador es positivo (Ejercicios que se realizan con telemetría y sin posibilidad de inicio en OffLine)
             if (Convert.ToInt32(sessionId) > 0)
             {
+                // Sólo se envía con el mensaje SOAP construido
+                if (xmlSoap != string.Empty)
                 try
                 {
                     log.Info(logLoc, "Enviando request al servidor...: " + xmlSoap);
@@ -531,11 +534,11 @@ namespace TelviRel
                     {
                         string telemetry = File.ReadAllText(".\\Temp\\telemetry_" + sessionId + ".smkt");
 
-                        // The values are concatenated without XML escaping, so telemetry or ids
-                        // containing '<' or '&' produce a malformed envelope.
+                        // The values are XML-escaped, so telemetry or ids containing '<' or '&'
+                        // keep the envelope well formed.
                         string requestTelemetry = "<x:Envelope xmlns:x=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:fenbetoWSDL\">" +
-                                " <x:Header/><x:Body><urn:saveTelemetry><urn:saveTelemetryRequest><urn:SERIAL_NUMBER>" + sn + "</urn:SERIAL_NUMBER><urn:STUDENT_ID>" +
-                                stId + "</urn:STUDENT_ID><urn:SESSION_ID>" + socratesSessionId + "</urn:SESSION_ID><urn:TELEMETRY>" + telemetry +
+                                " <x:Header/><x:Body><urn:saveTelemetry><urn:saveTelemetryRequest><urn:SERIAL_NUMBER>" + SecurityElement.Escape(sn) + "</urn:SERIAL_NUMBER><urn:STUDENT_ID>" +
+                                SecurityElement.Escape(stId) + "</urn:STUDENT_ID><urn:SESSION_ID>" + SecurityElement.Escape(socratesSessionId) + "</urn:SESSION_ID><urn:TELEMETRY>" + SecurityElement.Escape(telemetry) +
                                 "</urn:TELEMETRY></urn:saveTelemetryRequest></urn:saveTelemetry></x:Body></x:Envelope>";
 
                         try
@@ -614,8 +617,10 @@ namespace TelviRel
         public void sendEndSocrates(string request_xml, string request_soap)
         {
             string responseSocrates;
-            bool responseSocratesSend = true;
-            logLoc = "socratesSOAP.sessionEnd[Socrates]";
+            // Set true only when the second server accepts the session end.
+            bool responseSocratesSend = false;
+            // Its own log location, so the caller's later log lines keep theirs.
+            string logLoc = "socratesSOAP.sessionEnd[Socrates]";
 
             // Actualizamos el Session Id del request con el nuevo asignado en el sessionBegin de Socrates
             string sessionId = XML.getElement(request_xml, "SESSION_ID");
@@ -630,12 +635,12 @@ namespace TelviRel
 
             // Parseamos la request_xml a SOAP, y la enviamos a Socrates
             string xslToSoapHeaderURL = config.dataDir_socrates + "\\session_end4.xsl";
-            // Outside the try, so a failing transform throws to processSessionEnd, which does not
-            // catch it.
-            request_soap = XML.buildSOAPMessage(request_xml, xslToSoapHeaderURL, "utf-8");
 
             try
             {
+                // Inside the try, so a failing transform is handled like a failed send and the
+                // session stays pending for the second server.
+                request_soap = XML.buildSOAPMessage(request_xml, xslToSoapHeaderURL, "utf-8");
                 log.Info(logLoc, "Enviando request al servidor...: " + request_soap);
                 // invoke SOAP web service to send the request
                 stopW.Reset();

@@ -21,7 +21,6 @@ namespace TelviRel
 
         private readonly string logLoc  = "socrates";
         private readonly LOG    log     = new LOG();
-        private readonly Stopwatch stopW = new Stopwatch();
         private readonly csCache cache  = new csCache();
         public socrates()
         {
@@ -48,23 +47,19 @@ namespace TelviRel
         #region sendSocratesMessage
         public void sendSocratesMessage(string unityMessage, SocratesRequestCompleted unityCallback)
         {
-            // The callback and request are kept in fields the worker thread reads, so a second
-            // call before the first thread starts can overwrite them.
-            callback = unityCallback;
-            requestRaw= unityMessage;
-            // Background thread, so a pending request does not keep the process alive at shutdown.
-            var thread = new Thread(AsyncSendMessage) { IsBackground = true };
+            // Each worker thread gets its own request and callback, so overlapping calls do not
+            // overwrite each other. Background thread, so a pending request does not keep the
+            // process alive at shutdown.
+            var thread = new Thread(() => AsyncSendMessage(unityMessage, unityCallback)) { IsBackground = true };
             thread.Start();
         }
-        private void AsyncSendMessage()
+        private void AsyncSendMessage(string requestRaw, SocratesRequestCompleted callback)
         {
             var response = sendSocratesMessage(requestRaw);
             // The callback runs on the worker thread, not on the caller's thread.
             callback?.Invoke(response);
         }
         
-        private SocratesRequestCompleted callback;
-        private string requestRaw;
         public string sendSocratesMessage(string requestJson)
         {
             log.Data(logLoc, "Request ► " + requestJson);
@@ -88,8 +83,8 @@ namespace TelviRel
             
             try
             {
-                // The stopwatch is shared across calls, so timings can mix if requests overlap.
-                stopW.Restart();
+                // Each call times itself, so overlapping requests log their own durations.
+                var stopW = Stopwatch.StartNew();
                 string response = handler.Handle(body);
                 stopW.Stop();
                 log.Info(logLoc, "Response ◄ " + response);

@@ -1,20 +1,19 @@
 using System;
 using SMKCOM;
 using System.Xml;
+using System.Text.RegularExpressions;
 
 namespace TelviRel
 {
 	/// <summary>
 	/// Dispatches XML requests by root element name to the matching handler and returns its XML
-	/// reply; one instance keeps a single pending request and callback, so overlapping async calls
-	/// overwrite each other.
+	/// reply; each async call hands its own request and callback to its worker thread.
 	/// </summary>
 	public class socratesSOAP
     {
         private socratesConfig config;
         private string logLoc = "socratesSOAP";                           //Localización del fichero en el Log
         private SMKCOM.LOG log = new SMKCOM.LOG();                        //Objeto para logar
-        private System.Diagnostics.Stopwatch stopW = new System.Diagnostics.Stopwatch();//Objeto para contabilizar los tiempos de ejecución.
         private csCache cache = new csCache();
         /// <summary>
         /// The software type comes from the local cache and fixes the configuration used by every
@@ -32,19 +31,15 @@ namespace TelviRel
         /// </summary>
         public void sendSOAPMessage(string unityMessage, SocratesRequestCompleted unityCallback)
         {
-            // Stored in fields because the thread entry point takes no arguments; a second call
-            // before the thread reads them replaces both.
-            callback = unityCallback;
-            request = unityMessage;
-            //Creamos el thread
-            System.Threading.Thread workerThread = new System.Threading.Thread(AsyncSendSOAPMessage);
+            //Creamos el thread, que recibe su propio request y callback
+            System.Threading.Thread workerThread = new System.Threading.Thread(() => AsyncSendSOAPMessage(unityMessage, unityCallback));
             // Background thread so a pending server call does not keep the process alive at
             // shutdown.
             workerThread.IsBackground = true;
             workerThread.Start();
         }
         
-        private void AsyncSendSOAPMessage()
+        private void AsyncSendSOAPMessage(string request, SocratesRequestCompleted callback)
         {
             // Runs on the worker thread; an empty string is passed to the callback when processing
             // failed or the root element is unknown.
@@ -62,9 +57,10 @@ namespace TelviRel
         public string sendSOAPMessage(string request)
         {
             string response = "";     //Respuesta que se le manda a UNITY (mensaje XML)
+            System.Diagnostics.Stopwatch stopW = new System.Diagnostics.Stopwatch();//Objeto para contabilizar los tiempos de ejecución de esta llamada.
             
-            //Se loguea el request recibido
-            log.Data(logLoc, "Request recibido -> " + request);
+            //Se loguea el request recibido, sin los valores de las credenciales
+            log.Data(logLoc, "Request recibido -> " + hideCredentials(request));
             
             //Se controlan los errores al procesar el request
             try
@@ -79,8 +75,6 @@ namespace TelviRel
                 switch (messageType) {                
                     case "LOGOUT_REQUEST":
                             log.Info(logLoc, "Se procesa como LOGOUT");
-                            // The stopwatch is shared by the instance, so timings logged by
-                            // concurrent calls can mix.
                             stopW.Reset();
                             stopW.Start();
                             logout l= new logout (config);
@@ -150,10 +144,21 @@ namespace TelviRel
         }
         
         /// <summary>
-        /// Delegado para devolver variable request que a lo largo de las funciones llega.
+        /// The XML as it may be logged: the text of every credential element (the BIO, CPF, CIP,
+        /// email and fingerprint of the student or the instructor) becomes ***.
         /// </summary>
-        private SocratesRequestCompleted callback;
-        private string request;
+        internal static string hideCredentials(string xml)
+        {
+            return xml == null ? null : Regex.Replace(xml, @"<(\w+_(?:BIO|CPF|CIP|EMAIL|FINGERPRINT))(\s[^>]*)?>[^<]*</\1>", "<$1$2>***</$1>");
+        }
+
+        /// <summary>
+        /// A credential's value as it may be logged: *** when it was given.
+        /// </summary>
+        internal static string hideCredential(string value)
+        {
+            return value == "" || value == "false" || value == null ? value : "***";
+        }
 
         private void SocratesRequestCompleted(string message)
         {

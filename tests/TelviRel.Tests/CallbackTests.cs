@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -34,6 +35,27 @@ namespace TelviRel.Tests
                 Assert.Contains("\"GET_SCENERIES_RESPONSE\"", jsonReply);
                 Assert.NotEqual(caller, soapThread);
                 Assert.NotEqual(caller, jsonThread);
+            }
+        }
+
+        [Fact]
+        public void OverlappingRequestsEachReachTheirOwnCallback()
+        {
+            using (new Workspace())
+            {
+                string[] replies = new string[4];
+                socratesSOAP soap = new socratesSOAP();
+                socrates json = new socrates();
+                soap.sendSOAPMessage(Requests.ProductInfractions("SIMCAR"), reply => replies[0] = reply);
+                soap.sendSOAPMessage("<LOGOUT_REQUEST>" + Requests.Header + "</LOGOUT_REQUEST>", reply => replies[1] = reply);
+                json.sendSocratesMessage("{\"GET_SCENERIES_REQUEST\":{\"SERIAL_NUMBER\":\"SN-0001\"}}", reply => replies[2] = reply);
+                json.sendSocratesMessage("{\"GET_VEHICLES_REQUEST\":{\"SERIAL_NUMBER\":\"SN-0001\"}}", reply => replies[3] = reply);
+                Workspace.WaitFor(() => replies.All(reply => reply != null));
+
+                Assert.Contains("<NAME>Saltarse un semáforo</NAME>", replies[0]);
+                Assert.Contains("<LOGOUT_RESPONSE>", replies[1]);
+                Assert.Contains("\"GET_SCENERIES_RESPONSE\"", replies[2]);
+                Assert.Contains("\"GET_VEHICLES_RESPONSE\"", replies[3]);
             }
         }
     }

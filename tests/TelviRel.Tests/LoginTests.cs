@@ -1,3 +1,6 @@
+using System.IO;
+using System.Text;
+using System.Xml;
 using Xunit;
 using static TelviRel.Tests.Requests;
 
@@ -21,6 +24,7 @@ namespace TelviRel.Tests
                 Assert.Equal("2", ws.Scalar("select count(*) from cursos"));
                 Assert.Equal("1", ws.Scalar("select tipo from ejercicios where id=201"));
                 Assert.Equal("9001", ws.Scalar("select session_id from login_info_sessions"));
+                Assert.Equal(0, ws.Logged("55566677788"));
             }
         }
 
@@ -51,8 +55,11 @@ namespace TelviRel.Tests
                 Assert.Equal(1, ws.Received("/soap login5", "<INITIAL_LOGIN>TRUE</INITIAL_LOGIN>"));
                 ws.WaitForBackgroundWork(1);
 
+                Assert.Equal(0, ws.Logged("BIO-1001"));
+
                 string logout = plugin.sendSOAPMessage("<LOGOUT_REQUEST>" + Header + "</LOGOUT_REQUEST>");
                 Assert.Equal("0", Field(logout, "RETURN_CODE"));
+                new XmlDocument().Load(new MemoryStream(Encoding.UTF8.GetBytes(logout)));
                 Assert.Equal("0", ws.Scalar("select count(*) from login_info"));
 
                 reply = plugin.sendSOAPMessage(Login());

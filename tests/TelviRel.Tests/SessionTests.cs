@@ -20,6 +20,9 @@ namespace TelviRel.Tests
                 Assert.True(int.Parse(id) > 5000);
                 Assert.Equal("1", ws.Scalar("select status from sessions where session_id=@value", id));
                 Assert.Equal("TM", ws.Scalar("select pf_type from pf_types where id_session=@value", id));
+                plugin.sendSOAPMessage(SessionEnd(id));
+                Assert.Equal(1, ws.Received("/soap session_begin4", "<STUDENT_ID>1001</STUDENT_ID>"));
+                Assert.Equal(1, ws.Received("/soap session_end4", "<STUDENT_ID>1001</STUDENT_ID>"));
 
                 plugin.sendSOAPMessage(Login("<STUDENT_CPF>55566677788</STUDENT_CPF>"));
                 Assert.Equal("9001", Field(plugin.sendSOAPMessage(SessionBegin(201)), "SESSION_ID"));

@@ -60,6 +60,8 @@ namespace TelviRel
             {
 
                 log.Error(logLoc, "Error al parsear el archivo request: " + msgErr.Message);
+                // Sin mensaje SOAP no se envía nada al servidor
+                return;
             }
 
             try
@@ -122,7 +124,9 @@ namespace TelviRel
                                         //Borramos la información existente
                                         File.Delete(path);
                                         File.Delete(hashPath);
-                                        Directory.Delete(targetFolder, true);
+                                        // The folder may be missing already; that must not stop the
+                                        // exercises after this one.
+                                        if (Directory.Exists(targetFolder)) Directory.Delete(targetFolder, true);
 
                                         //descargamos el archivo de tm
                                         log.Info(logLoc, "Descargando archivo de la dirección: " + url);
@@ -149,11 +153,13 @@ namespace TelviRel
                                                 {
                                                     log.Info(logLoc, "Extrayendo archivo de TM...");
 
-                                                    ZipFile targetFile = ZipFile.Read(path);
-                                                    System.IO.Directory.CreateDirectory(targetFolder);
-                                                    foreach (ZipEntry e in targetFile)
+                                                    using (ZipFile targetFile = ZipFile.Read(path))
                                                     {
-                                                        e.Extract(targetFolder, ExtractExistingFileAction.OverwriteSilently);
+                                                        System.IO.Directory.CreateDirectory(targetFolder);
+                                                        foreach (ZipEntry e in targetFile)
+                                                        {
+                                                            e.Extract(targetFolder, ExtractExistingFileAction.OverwriteSilently);
+                                                        }
                                                     }
 
                                                     log.Info(logLoc, "Extracción completada");
@@ -161,6 +167,8 @@ namespace TelviRel
                                                 catch (Exception z)
                                                 {
                                                     log.Error(logLoc, "Se ha producido un error al extraer el archivo: " + z.Message+z.StackTrace);
+                                                    // Sin el hash, la próxima ejecución vuelve a descargar y extraer el ejercicio
+                                                    File.Delete(hashPath);
                                                 }
                                             }
                                             else {
@@ -211,11 +219,13 @@ namespace TelviRel
                                                 {
                                                     log.Info(logLoc, "Extrayendo archivo de TM...");
 
-                                                    ZipFile targetFile = ZipFile.Read(path);
-                                                    System.IO.Directory.CreateDirectory(targetFolder);
-                                                    foreach (ZipEntry e in targetFile)
+                                                    using (ZipFile targetFile = ZipFile.Read(path))
                                                     {
-                                                        e.Extract(targetFolder, ExtractExistingFileAction.OverwriteSilently);
+                                                        System.IO.Directory.CreateDirectory(targetFolder);
+                                                        foreach (ZipEntry e in targetFile)
+                                                        {
+                                                            e.Extract(targetFolder, ExtractExistingFileAction.OverwriteSilently);
+                                                        }
                                                     }
 
                                                     log.Info(logLoc, "Extracción completada");
@@ -223,6 +233,8 @@ namespace TelviRel
                                                 catch (Exception z)
                                                 {
                                                     log.Error(logLoc, "Se ha producido un error al extraer el archivo: " + z.Message + z.StackTrace);
+                                                    // Sin el hash, la próxima ejecución vuelve a descargar y extraer el ejercicio
+                                                    File.Delete(hashPath);
                                                 }
                                             }
                                             else

@@ -178,6 +178,7 @@ namespace TelviRel {
                                     };
                                 WebClient client = new WebClient();
                                 bool downloadCompleted = false;
+                                Exception downloadError = null;
                                 long downloadBytesReceived = 0;
                                 long downloadTotalBytesToReceive = 0;
 
@@ -214,21 +215,20 @@ namespace TelviRel {
 
                                 client.DownloadFileCompleted += (sender, e) => {
                                     log.Info(logLoc, "La descarga ha finalizado.");
-                                    downloadCompleted = true;
+                                    // Un error o una cancelación hacen fallar la descarga (502)
+                                    downloadError = e.Error ?? (e.Cancelled ? new WebException("Descarga cancelada") : null);
+                                    System.Threading.Volatile.Write(ref downloadCompleted, true);
                                 };
 
                                 client.DownloadFileAsync(new Uri(exerciseDownloadUrl), exFilePath);
 
-                                // Esperar hasta que la descarga se complete
-                                while (!downloadCompleted) {
-                                    // Verificar si la cantidad de bytes recibidos es igual al total de bytes a recibir
-                                    if (downloadBytesReceived > 0 && downloadTotalBytesToReceive > 0 && downloadBytesReceived == downloadTotalBytesToReceive) {
-                                        downloadCompleted = true;
-                                        log.Info(logLoc, "Se detecta que el archivo se ha descargado completamente, se fuerza la continuación del proceso");
-
-                                    }
-
+                                // Esperar hasta que la descarga se complete: sólo el evento de fin de descarga
+                                // asegura que el archivo está escrito y cerrado
+                                while (!System.Threading.Volatile.Read(ref downloadCompleted)) {
                                     System.Threading.Thread.Sleep(100); // Esperar 100 milisegundos antes de comprobar nuevamente
+                                }
+                                if (downloadError != null) {
+                                    throw downloadError;
                                 }
                                 if (File.Exists(exFilePath)) {
                                     log.Info(logLoc, "El archivo se ha descargado correctamente");
@@ -241,24 +241,27 @@ namespace TelviRel {
                                         // Extraction overwrites existing files silently. The
                                         // folder is created first, so an empty archive still
                                         // leaves a folder in place.
-                                        ZipFile ZipArchive = ZipFile.Read(exFilePath);
-                                        Directory.CreateDirectory(exFolderPath);
-                                        // The trailing separator stops a sibling folder from
-                                        // passing the prefix test. For example, with the folder
-                                        // C:\tm\12\, an entry "..\123\x" resolves to C:\tm\123\x,
-                                        // which does not start with C:\tm\12\.
-                                        string exFolderFullPath = Path.GetFullPath(exFolderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                                        foreach (ZipEntry entry in ZipArchive) {
-                                            string entryFullPath = Path.GetFullPath(Path.Combine(exFolderPath, entry.FileName));
-                                            // The second condition accepts an entry that resolves
-                                            // to the exercise folder itself. Any other path
-                                            // outside the folder throws, and that throw is caught
-                                            // below as code 504.
-                                            if (!entryFullPath.StartsWith(exFolderFullPath, StringComparison.OrdinalIgnoreCase) &&
-                                                !string.Equals(entryFullPath + Path.DirectorySeparatorChar, exFolderFullPath, StringComparison.OrdinalIgnoreCase)) {
-                                                throw new IOException("La entrada del archivo queda fuera de la carpeta del ejercicio: " + entry.FileName);
+                                        // The archive is disposed whether the extraction succeeds
+                                        // or throws, so the zip is not left open.
+                                        using (ZipFile ZipArchive = ZipFile.Read(exFilePath)) {
+                                            Directory.CreateDirectory(exFolderPath);
+                                            // The trailing separator stops a sibling folder from
+                                            // passing the prefix test. For example, with the folder
+                                            // C:\tm\12\, an entry "..\123\x" resolves to C:\tm\123\x,
+                                            // which does not start with C:\tm\12\.
+                                            string exFolderFullPath = Path.GetFullPath(exFolderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                            foreach (ZipEntry entry in ZipArchive) {
+                                                string entryFullPath = Path.GetFullPath(Path.Combine(exFolderPath, entry.FileName));
+                                                // The second condition accepts an entry that resolves
+                                                // to the exercise folder itself. Any other path
+                                                // outside the folder throws, and that throw is caught
+                                                // below as code 504.
+                                                if (!entryFullPath.StartsWith(exFolderFullPath, StringComparison.OrdinalIgnoreCase) &&
+                                                    !string.Equals(entryFullPath + Path.DirectorySeparatorChar, exFolderFullPath, StringComparison.OrdinalIgnoreCase)) {
+                                                    throw new IOException("La entrada del archivo queda fuera de la carpeta del ejercicio: " + entry.FileName);
+                                                }
+                                                entry.Extract(exFolderPath, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                                             }
-                                            entry.Extract(exFolderPath, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                                         }
 
                                         // Obtener ruta del archivo tm
@@ -333,7 +336,7 @@ namespace TelviRel {
                             // The free-exercise configuration leaves out settings whose value is
                             // "false" or empty. The plan configuration below keeps every row.
                             if (value != "false" && value != "")
-                                node += "<" + name + ">" + value + "</" + name + ">";
+                                node += "<" + name + ">" + System.Security.SecurityElement.Escape(value) + "</" + name + ">";
                         }
                         XmlDocumentFragment fragment2 = xmlTemplate.CreateDocumentFragment();
                         fragment2.InnerXml = node;
@@ -361,24 +364,21 @@ namespace TelviRel {
                         while (reader.Read()) {
                             name = Convert.ToString(reader[0]);
                             value = Convert.ToString(reader[1]);
-                            node += "<" + name + ">" + value + "</" + name + ">";
+                            node += "<" + name + ">" + System.Security.SecurityElement.Escape(value) + "</" + name + ">";
                             numRows++;
                         }
 
-                        // When the plan has no rows, the free configuration is used, unfiltered. A
-                        // second EXERCISE_CONFIG node is appended, and SelectSingleNode then
-                        // returns the first one, so the rows go into the first node.
+                        // When the plan has no rows, the free configuration is used, unfiltered, in
+                        // the same EXERCISE_CONFIG node.
                         if (numRows == 0) {
                             reader = db.getFreeExerciseConfiguration(exerciseID);
-                            NodeAux = xmlTemplate.CreateNode(XmlNodeType.Element, "EXERCISE_CONFIG", null);
-                            mainNode.AppendChild(NodeAux.Clone());
                             name = "";
                             value = "";
                             node = "";
                             while (reader.Read()) {
                                 name = Convert.ToString(reader[0]);
                                 value = Convert.ToString(reader[1]);
-                                node += "<" + name + ">" + value + "</" + name + ">";
+                                node += "<" + name + ">" + System.Security.SecurityElement.Escape(value) + "</" + name + ">";
                             }
                         }
 

@@ -41,6 +41,8 @@ namespace TelviRel
 			} catch (Exception exp){
 				log.Error(logLoc, "Error al parsear el archivo request: " + exp.Message);
 				response = "<?xml version=\"1.0\" encoding=\"utf-8\"?><PRODUCT_INFRACTIONS_RESPONSE><RETURN_CODE>503</RETURN_CODE><RETURN_MESSAGE>Error al parsear el archivo</RETURN_MESSAGE></PRODUCT_INFRACTIONS_RESPONSE>";
+				// Sin mensaje SOAP no se envía nada al servidor y se devuelve el 503
+				return response;
 			}
 
 			try{
@@ -74,8 +76,8 @@ namespace TelviRel
 				try{
 					log.Info(logLoc, "Se lee la información del archivo de infracciones local");
 					response = File.ReadAllText(Directory.GetCurrentDirectory() + @"\Data\Socrates\savedProductInfractions.xml");
-				} catch (Exception){
-					log.Error(logLoc, "Error al leer el archivo de infracciones local: " + exp.Message);
+				} catch (Exception readExp){
+					log.Error(logLoc, "Error al leer el archivo de infracciones local: " + readExp.Message);
 					response = "<?xml version=\"1.0\" encoding=\"utf-8\"?><PRODUCT_INFRACTIONS_RESPONSE><RETURN_CODE>504</RETURN_CODE><RETURN_MESSAGE>Problema conexión con el servidor</RETURN_MESSAGE></PRODUCT_INFRACTIONS_RESPONSE>";
 				}
 			}

@@ -36,8 +36,7 @@ namespace TelviRel {
 
             //Objetos para la comunicación SOAP
             string response;            //Respuesta del servidor
-            // Stays empty if the transform fails, and that empty message is still sent to the
-            // server.
+            // Stays empty if the transform fails, and then nothing is sent to the server.
             string XML_SOAP = String.Empty;         //Mensaje de petición XML-SOAP
 
             //Bloque para generar el mensaje SOAP
@@ -52,6 +51,7 @@ namespace TelviRel {
             catch (Exception e)
             {
                 log.Error(logLoc, "Error al parsear el archivo request: " + e.Message);
+                return;
             }
 
             //Bloque para hacer la llamada al servidor
@@ -83,8 +83,9 @@ namespace TelviRel {
                 }
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.Error(logLoc, "Error al obtener los datos de los vehículos: " + e.Message);
             }            
         }
     }

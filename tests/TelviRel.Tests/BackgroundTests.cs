@@ -58,6 +58,34 @@ namespace TelviRel.Tests
                 Assert.Equal(2, ws.Received("/packages/201.zip"));
                 Assert.NotEqual(oldHash, File.ReadAllText("TrainingManager/201.hash"));
                 Assert.Equal("carril=aceleracion;velocidad=120", File.ReadAllText("TrainingManager/201/201.tm"));
+
+                Directory.Delete("TrainingManager/101", true);
+                File.WriteAllText(ws.DataFile, File.ReadAllText(ws.DataFile).Replace("rampa=8%", "rampa=10%").Replace("velocidad=120", "velocidad=140"));
+                plugin.sendSOAPMessage(Login());
+                ws.WaitForBackgroundWork(3);
+
+                Assert.Equal(2, ws.Received("/packages/101.zip"));
+                Assert.Equal(3, ws.Received("/packages/201.zip"));
+                Assert.Equal("rampa=10%;vehiculo=turismo;objetivo=salida", File.ReadAllText("TrainingManager/101/101.tm"));
+            }
+        }
+
+        [Fact]
+        public void PackageThatCannotBeUnpackedIsDownloadedAgainNextTime()
+        {
+            using (Workspace ws = new Workspace())
+            {
+                File.WriteAllText("TrainingManager/101", "");
+                socratesSOAP plugin = new socratesSOAP();
+                plugin.sendSOAPMessage(Login());
+                ws.WaitForBackgroundWork(1);
+
+                File.Delete("TrainingManager/101");
+                plugin.sendSOAPMessage(Login());
+                ws.WaitForBackgroundWork(2);
+
+                Assert.Equal(2, ws.Received("/packages/101.zip"));
+                Assert.True(File.Exists("TrainingManager/101/101.tm"));
             }
         }
 
@@ -73,6 +101,10 @@ namespace TelviRel.Tests
                 Assert.Equal("2", ws.Scalar("select count(*) from vehicles"));
                 string reply = plugin.sendSOAPMessage(SessionBegin(101, "camion"));
                 Assert.Contains("<VEHICLE_INFO><SPEED_MAX>90</SPEED_MAX><RPM_MAX>2800</RPM_MAX><RPM_GREEN>1200</RPM_GREEN><RPM_YELLOW>2000</RPM_YELLOW><RPM_RED>2500</RPM_RED></VEHICLE_INFO>", reply);
+
+                ws.Server.Stop();
+                plugin.sendSOAPMessage(Login());
+                Workspace.WaitFor(() => ws.Logged("Error al obtener los datos de los vehículos") >= 1);
             }
         }
     }

@@ -9,7 +9,7 @@ namespace TelviRel.Tests
         [Fact]
         public void StoredExerciseComesBackWithItsConfiguration()
         {
-            using (new Workspace())
+            using (Workspace ws = new Workspace())
             {
                 socratesSOAP plugin = new socratesSOAP();
                 plugin.sendSOAPMessage(Login("<STUDENT_CPF>11122233344</STUDENT_CPF>"));
@@ -21,6 +21,9 @@ namespace TelviRel.Tests
                 Assert.Equal("3", Field(reply, "TRAFFIC_INTENSITY"));
                 Assert.Contains("<EXERCISE_INFRACTIONS><INFRACTION><ID>21</ID><POINTS>3</POINTS></INFRACTION></EXERCISE_INFRACTIONS>", reply);
                 Assert.Contains("<EXERCISE_POINTS><EFFICIENCY_POINTS>80</EFFICIENCY_POINTS><SECURITY_POINTS>80</SECURITY_POINTS></EXERCISE_POINTS>", reply);
+
+                ws.Scalar("update ejerciciosConfig set value=@value where name='TRAFFIC_INTENSITY'", "3 & <4>");
+                Assert.Equal("3 & <4>", Field(plugin.sendSOAPMessage(ExerciseInfo(102)), "TRAFFIC_INTENSITY"));
             }
         }
 
@@ -44,7 +47,7 @@ namespace TelviRel.Tests
         }
 
         [Fact]
-        public void ChangedLocalHashDownloadsAgainAndAMissingHashFileGives503()
+        public void ChangedLocalHashDownloadsAgainAndFailuresGiveTheirCodes()
         {
             using (Workspace ws = new Workspace())
             {
@@ -58,6 +61,10 @@ namespace TelviRel.Tests
 
                 File.Delete("TrainingManager/101.hash");
                 Assert.Equal("503", Field(plugin.sendSOAPMessage(ExerciseInfo(101)), "RETURN_CODE"));
+
+                Directory.Delete("TrainingManager/101", true);
+                ws.Scalar("update ejercicios set tm_file=@value where id=101", "http://127.0.0.1:8085/packages/999.zip");
+                Assert.Equal("502", Field(plugin.sendSOAPMessage(ExerciseInfo(101)), "RETURN_CODE"));
             }
         }
     }

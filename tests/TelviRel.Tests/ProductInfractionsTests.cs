@@ -22,6 +22,10 @@ namespace TelviRel.Tests
 
                 File.Delete("Data/Socrates/savedProductInfractions.xml");
                 Assert.Equal("504", Field(plugin.sendSOAPMessage(ProductInfractions("SIMCAR")), "RETURN_CODE"));
+
+                ws.Server.Start();
+                File.Delete("Data/xsl/product_infractionsRequest.xsl");
+                Assert.Equal("503", Field(plugin.sendSOAPMessage(ProductInfractions("SIMCAR")), "RETURN_CODE"));
             }
         }
     }

@@ -146,11 +146,13 @@ namespace TelviRel
 					}
 				}
 
-				SqliteCommand cmd = new SqliteCommand(sqlCommand, heliosConn);
-				object scalarResult = cmd.ExecuteScalar();
-				// A SQL NULL result comes back as DBNull, whose ToString is an empty string. A
-				// query with no rows gives null.
-				result = scalarResult != null ? scalarResult.ToString() : null;
+				using (SqliteCommand cmd = new SqliteCommand(sqlCommand, heliosConn))
+				{
+					object scalarResult = cmd.ExecuteScalar();
+					// A SQL NULL result comes back as DBNull, whose ToString is an empty string. A
+					// query with no rows gives null.
+					result = scalarResult != null ? scalarResult.ToString() : null;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -211,9 +213,9 @@ namespace TelviRel
 				try
 				{
 					log.Info(logLoc, "Intento 1: Conexión con WAL mode...");
-					// The first attempt uses WAL journaling with a 10 s busy timeout. BEGIN
-					// DEFERRED proves the connection accepts statements, and the transaction it
-					// opens stays open on this connection until the ROLLBACK in closeDatabase.
+					// The first attempt uses WAL journaling with a 10 s busy timeout. A plain
+					// SELECT proves the connection accepts statements without opening a
+					// transaction, so every later query reads the current data.
 					string walConnectionString = "Data Source=" + heliosDatabasePath + ";Version=3;" +
 					                           "Journal Mode=WAL;" +
 					                           "Read Uncommitted=true;" +
@@ -222,8 +224,8 @@ namespace TelviRel
 					heliosConn = new SqliteConnection(walConnectionString);
 					heliosConn.Open();
 					
-					SqliteCommand checkWal = new SqliteCommand("BEGIN DEFERRED;", heliosConn);
-					checkWal.ExecuteNonQuery();
+					SqliteCommand checkWal = new SqliteCommand("SELECT 1;", heliosConn);
+					checkWal.ExecuteScalar();
 					
 					connectionSuccessful = true;
 					log.Info(logLoc, "✅ Conexión WAL establecida exitosamente");
@@ -314,8 +316,8 @@ namespace TelviRel
 					// Finalizar cualquier transacción pendiente
 					try
 					{
-						// Ends the deferred transaction opened by the WAL strategy. When no
-						// transaction is open this fails, and the failure is ignored.
+						// Ends any transaction still open on the connection. When none is open
+						// this fails, and the failure is ignored.
 						SqliteCommand rollback = new SqliteCommand("ROLLBACK;", heliosConn);
 						rollback.ExecuteNonQuery();
 					}

@@ -17,6 +17,8 @@ namespace TelviRel
 		// Cache en memoria para configuraciones de ejercicio
 		private static Dictionary<int, Dictionary<string, string>> _exerciseConfigCache = new Dictionary<int, Dictionary<string, string>>();
 		private static Dictionary<int, DateTime> _cacheTimestamps = new Dictionary<int, DateTime>();
+		// Guards both maps, which concurrent requests read and change
+		private static readonly object _cacheLock = new object();
 		private const int CACHE_TTL_MINUTES = 30; // Cache válido por 30 minutos
 		private string logLoc = "socratesSOAP.HeliosDB";
 		private LOG log = new LOG();
@@ -485,21 +487,24 @@ namespace TelviRel
 			try
 			{
 				// Verificar cache existente
-				if (_exerciseConfigCache.ContainsKey(exerciseId) && _cacheTimestamps.ContainsKey(exerciseId))
+				lock (_cacheLock)
 				{
-					DateTime cacheTime = _cacheTimestamps[exerciseId];
-					// Entries live 30 minutes from when they were stored. An entry cached at 10:00
-					// is served until just before 10:30, then removed and refetched.
-					if (DateTime.Now.Subtract(cacheTime).TotalMinutes < CACHE_TTL_MINUTES)
+					if (_exerciseConfigCache.ContainsKey(exerciseId) && _cacheTimestamps.ContainsKey(exerciseId))
 					{
-						log.Info(logLoc, "Configuración de ejercicio " + exerciseId + " obtenida desde cache");
-						return _exerciseConfigCache[exerciseId];
-					}
-					else
-					{
-						// Cache expirado
-						_exerciseConfigCache.Remove(exerciseId);
-						_cacheTimestamps.Remove(exerciseId);
+						DateTime cacheTime = _cacheTimestamps[exerciseId];
+						// Entries live 30 minutes from when they were stored. An entry cached at 10:00
+						// is served until just before 10:30, then removed and refetched.
+						if (DateTime.Now.Subtract(cacheTime).TotalMinutes < CACHE_TTL_MINUTES)
+						{
+							log.Info(logLoc, "Configuración de ejercicio " + exerciseId + " obtenida desde cache");
+							return _exerciseConfigCache[exerciseId];
+						}
+						else
+						{
+							// Cache expirado
+							_exerciseConfigCache.Remove(exerciseId);
+							_cacheTimestamps.Remove(exerciseId);
+						}
 					}
 				}
 
@@ -511,8 +516,11 @@ namespace TelviRel
 				{
 					// The same dictionary instance is handed to every caller while the entry is
 					// cached, so changes a caller makes show up in later cache hits.
-					_exerciseConfigCache[exerciseId] = config;
-					_cacheTimestamps[exerciseId] = DateTime.Now;
+					lock (_cacheLock)
+					{
+						_exerciseConfigCache[exerciseId] = config;
+						_cacheTimestamps[exerciseId] = DateTime.Now;
+					}
 					log.Info(logLoc, "Configuración de ejercicio " + exerciseId + " guardada en cache");
 				}
 
@@ -533,8 +541,11 @@ namespace TelviRel
 		public static void clearExerciseConfigCache()
 		{
 			// Clears both maps together so that no entry is left without a timestamp.
-			_exerciseConfigCache.Clear();
-			_cacheTimestamps.Clear();
+			lock (_cacheLock)
+			{
+				_exerciseConfigCache.Clear();
+				_cacheTimestamps.Clear();
+			}
 		}
 
 		/// <summary>

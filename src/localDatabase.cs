@@ -1155,19 +1155,24 @@ namespace TelviRel
                                     string returnCode = SMKCOM.XML.getElement(response, "RETURN_CODE");
                                     if (returnCode == "0")
                                     {
-                                        // Deleted only on RETURN_CODE 0. Otherwise the row stays
-                                        // at status 1 with the server id and is removed by the
-                                        // status 1 pass on the next call.
+                                        // Deleted only on RETURN_CODE 0. Otherwise the row, now at
+                                        // status 1 with the server id, moves to status 3 with this
+                                        // end, so the status 3 pass sends it again.
                                         sql = "DELETE FROM sessions WHERE session_id='" + sqlText(sessionID) + "'";
                                         if (SMKCOM.database.execQuery(sql))
                                         {
                                             log.InfoBatch(logLoc, "Borrado de la sesion de la base de datos correctamente");
                                         }
                                     }
+                                    else
+                                    {
+                                        endSessionLocal(sessionID, requestUpdateFile, requestUpdateFileToSOAP, "", false);
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
                                     log.ErrorBatch(logLoc, "Problema al conectar con el servidor: " + ex.Message);
+                                    endSessionLocal(sessionID, requestUpdateFile, requestUpdateFileToSOAP, "", false);
                                 }
                             }
                             else
@@ -1350,7 +1355,8 @@ namespace TelviRel
                             if (SMKCOM.database.execQuery(sql))
                             {
                                 log.InfoBatch(logLoc, "Sesión actualizada en la base de datos local");
-                                checkLocalFiles(sessionID, sessionIDWS);
+                                // The files in Temp carry the principal session's id, not this
+                                // row's local id, so they are not renamed here.
                                 //Sustituyo el session_id en el xml de end que está como el de la moco
                                 requestUpdateFile = new StringBuilder(requestUpdateFile).Replace("<SESSION_ID>" + sessionID + "</SESSION_ID>", "<SESSION_ID>" + sessionIDWS + "</SESSION_ID>").ToString();
                                 sessionID = sessionIDWS;
@@ -1418,9 +1424,9 @@ namespace TelviRel
                 log.Info(logLoc, "Comienzo a procesos los ficheros de telemetría y replay con nombre: " + file);
                 string[] fileParts = file.Split(new Char[] { '_' });
                 pseudoRename = "";
-                // The match is a substring test on the text after the first '_', so the extension
-                // and any further '_' parts are part of what is searched.
-                if (fileParts.Length > 1 && fileParts[1].Contains(session_id))
+                // The text after the first '_', without its extension, must be the session id
+                // itself, so session -1 does not take the files of session -12.
+                if (fileParts.Length > 1 && Path.GetFileNameWithoutExtension(fileParts[1]) == session_id)
                 {
                     pseudoRename = fileParts[0] + "_" + idSessionWS;
                     // Only the replay and telemetry prefixes get a new extension. Any other prefix
@@ -1477,6 +1483,7 @@ namespace TelviRel
             {
                 log.Error(logLoc, "Error al borrar sesión de base de datos: " + ex.Message);
             }
+            database.closeDatabase();
 
             return result;
         }
@@ -1662,13 +1669,11 @@ namespace TelviRel
             string student_bio = SMKCOM.XML.getElement(request, "ALUMN_BIO") == "false" ? "" : SMKCOM.XML.getElement(request, "ALUMN_BIO");
             // Falls back to the STUDENT_ tag name when the ALUMN_ one is absent or empty.
             if (student_bio == "false" || student_bio == "" || student_bio == null)
-                student_bio = SMKCOM.XML.getElement(request, "STUDENT_BIO");
+                student_bio = SMKCOM.XML.getElement(request, "STUDENT_BIO") == "false" ? "" : SMKCOM.XML.getElement(request, "STUDENT_BIO");
             string student_cpf = SMKCOM.XML.getElement(request, "ALUMN_CPF") == "false" ? "" : SMKCOM.XML.getElement(request, "ALUMN_CPF");
             if (student_cpf == "false" || student_cpf == "" || student_cpf == null)
-                student_cpf = SMKCOM.XML.getElement(request, "STUDENT_CPF");
+                student_cpf = SMKCOM.XML.getElement(request, "STUDENT_CPF") == "false" ? "" : SMKCOM.XML.getElement(request, "STUDENT_CPF");
             string student_cip = SMKCOM.XML.getElement(request, "STUDENT_CIP") == "false" ? "" : SMKCOM.XML.getElement(request, "STUDENT_CIP");
-            if (student_cip == "false" || student_cip == "" || student_cip == null)
-                student_cip = SMKCOM.XML.getElement(request, "STUDENT_CIP");
             string student_email = SMKCOM.XML.getElement(request, "STUDENT_EMAIL") == "false" ? "" : SMKCOM.XML.getElement(request, "STUDENT_EMAIL");
             string instructor_fingerprint = SMKCOM.XML.getElement(request, "INSTRUCTOR_FINGERPRINT") == "false" ? "" : SMKCOM.XML.getElement(request, "INSTRUCTOR_FINGERPRINT");
             string instructor_bio = SMKCOM.XML.getElement(request, "INSTRUCTOR_BIO") == "false" ? "" : SMKCOM.XML.getElement(request, "INSTRUCTOR_BIO");
@@ -1712,7 +1717,7 @@ namespace TelviRel
                         if (cursoNode.Name == "COURSE")
                         {
                             //Añado el curso a la BBDD
-                            idCurso = Convert.ToInt16(cursoNode.ChildNodes[0].InnerXml);
+                            idCurso = Convert.ToInt32(cursoNode.ChildNodes[0].InnerXml);
                             string nombreCurso = cursoNode.ChildNodes[1].InnerXml;
                             nombreCurso = nombreCurso.Replace("'", "''");
                             string descripcionCurso = cursoNode.ChildNodes[2].InnerXml;

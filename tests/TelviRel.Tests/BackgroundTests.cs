@@ -31,6 +31,16 @@ namespace TelviRel.Tests
                 Assert.Equal(3, ws.Received("/soap session_begin4"));
                 Assert.Equal(1, ws.Received("/soap session_end4", "<SESSION_ID>" + endFailed + "</SESSION_ID>"));
                 Assert.Equal(2, ws.Received("/soap session_end4"));
+
+                ws.Server.Stop();
+                string refused = Field(plugin.sendSOAPMessage(SessionBegin()), "SESSION_ID");
+                plugin.sendSOAPMessage(SessionEnd(refused));
+                ws.Scalar("update sessions set xml_end=replace(xml_end, @value, '')", "<SESSION_ID>" + refused + "</SESSION_ID>");
+                ws.Server.Start();
+                plugin.sendSOAPMessage(Login());
+                ws.WaitForBackgroundWork(2);
+
+                Assert.Equal("3", ws.Scalar("select status from sessions"));
             }
         }
 

@@ -46,6 +46,15 @@ namespace TelviRel.Tests
                 Assert.Equal("niebla", helios.getExerciseConfig(31)["WEATHER_TYPE"]);
                 Assert.Equal("TRUCK", helios.getProductTypeBySwType("4"));
                 Assert.Equal(5, helios.getSchemaVersion());
+
+                using (SqliteConnection conn = new SqliteConnection("Data Source=" + file + ";Journal Mode=WAL"))
+                using (SqliteCommand command = new SqliteCommand("update students set name=@value", conn))
+                {
+                    command.Parameters.AddWithValue("@value", "Shawn");
+                    conn.Open();
+                    command.ExecuteNonQuery();
+                }
+                Assert.Equal("Shawn", helios.getStudentByCode("O'Neil")["name"]);
                 helios.closeConnection();
             }
         }

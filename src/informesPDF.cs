@@ -69,9 +69,8 @@ namespace TelviRel
 				cabecera.ScaleAbsoluteWidth(124);
 				doc.Add(cabecera);
 			}catch (Exception error){
+			    // Sin logo el informe sigue: el documento queda abierto para el resto del contenido
 			    log.Error(logLoc, "Error x01 al genera el informe en PDF: " + error.Message);
-                doc.Close();
-                writer.Close();
 			}
 
 			Font h1 = new Font(Font.FontFamily.HELVETICA, 10, Font.UNDERLINE, BaseColor.BLACK);
@@ -80,7 +79,7 @@ namespace TelviRel
 			doc.Add(new Paragraph(getLocale(locales, "informeSesionTitle"), h1));
 			doc.Add(iTextSharp.text.Chunk.NEWLINE);
 
-			PdfPTable table1 = new PdfPTable(3);
+			PdfPTable table1 = new PdfPTable(4);
 			table1.WidthPercentage = 100;
 			
 			PdfPCell iniDate = new PdfPCell(new Phrase(getLocale(locales, "lcFechaInicio"), stile));
@@ -110,7 +109,7 @@ namespace TelviRel
 			
 			doc.Add(table1);
 
-			PdfPTable table12 = new PdfPTable(3);
+			PdfPTable table12 = new PdfPTable(4);
 			table12.WidthPercentage = 100;
 
 			PdfPCell iniDate2 = new PdfPCell(new Phrase(sessionBeginTime, normal));
@@ -147,6 +146,7 @@ namespace TelviRel
 				}
 			}
 			doc.Add(table2);
+			configurationDB.Close();
 			database.closeDatabase();
 
 			Dictionary<string, string> statsProduct = new Dictionary<string, string>();

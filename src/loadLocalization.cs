@@ -65,8 +65,9 @@ namespace TelviRel
 			if (File.Exists(filename)){
 				XDocument doc = XDocument.Parse(File.ReadAllText(filename));
 				Dictionary<string, string> kvps = doc.Descendants("local").ToDictionary(x => x.Attribute("key").Value, x => x.Attribute("value").Value);
-				String returnValue = kvps[itemName];
-				return returnValue;
+				// A key that is not in the file gives "false", like the other miss paths
+				String returnValue;
+				return kvps.TryGetValue(itemName, out returnValue) ? returnValue : "false";
 			}
 			else
 			{

@@ -65,9 +65,10 @@ namespace TelviRel
         {
 			if (File.Exists(filename)){
 				XDocument doc = XDocument.Parse(Encryption.ReadEncryptedFile(filename));
-				Dictionary<string, string> kvps = doc.Descendants("Param").ToDictionary(x => x.Attribute("key").Value, x => x.Attribute("value").Value);
-				String returnValue = kvps[itemName];
-				return returnValue;
+				// The first Param with that key wins, so a repeated key does not throw; a missing
+				// key gives "false", like the other miss paths
+				XElement param = doc.Descendants("Param").FirstOrDefault(x => x.Attribute("key").Value == itemName);
+				return param == null ? "false" : param.Attribute("value").Value;
 			}
 			else
 			{

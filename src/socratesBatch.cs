@@ -98,11 +98,12 @@ namespace TelviRel
                 if (config.sentToSocrates) {
                     db.sendSessionsLocalSocrates(config);
                 }
-
-                database.closeDatabase();
             }
             catch (Exception e) {
                 log.Error(logLoc, "Error al enviar las sesiones locales: " + e.Message);
+            }
+            finally {
+                database.closeDatabase();
             }
 
             stopW.Stop();
@@ -293,7 +294,8 @@ namespace TelviRel
                 foreach (String archivo in archivos)
                 {
                     String[] extensionSplit = archivo.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    string ext = extensionSplit[1];
+                    // A file without an extension has no second part
+                    string ext = extensionSplit.Length > 1 ? extensionSplit[1] : "";
 
                     if (delType == ext)
                     {
@@ -303,7 +305,8 @@ namespace TelviRel
                             File.Delete(archivo);
                         }
                     }
-                    else if (delType == "csv" || delType == "smkr")
+                    // Only the file's own extension decides, so other files stay
+                    else if (ext == "csv" || ext == "smkr")
                     {
                         log.Info(logLoc, "Eliminando fichero: " + archivo);
                         File.Delete(archivo);
@@ -433,7 +436,8 @@ namespace TelviRel
 
                     String[] extensionSplit = archivo.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                     String[] dd = archivo.Split(new string[] { "CloudServices\\" }, StringSplitOptions.RemoveEmptyEntries);
-                    string ext = extensionSplit[1];
+                    // A file without an extension has no second part, and is skipped
+                    string ext = extensionSplit.Length > 1 ? extensionSplit[1] : "";
 
                     bool proceed = true;
 
@@ -490,7 +494,8 @@ namespace TelviRel
                             }
                         }
                     }
-                    else if (extension == "csv" || extension == "smkr")
+                    // Leftover csv and smkr files are deleted; files of other extensions stay
+                    else if (ext == "csv" || ext == "smkr")
                     {
                         log.Info(logLoc, "Eliminando fichero: " + archivo);
                         File.Delete(archivo);
@@ -513,6 +518,8 @@ namespace TelviRel
             bool retry = true;
             int attempts = 1;
             int maxAttempts = 5;
+            // Its own stopwatch for the upload speed, so sendFiles keeps its total time
+            System.Diagnostics.Stopwatch stopW = new System.Diagnostics.Stopwatch();
 
             try
             {
@@ -722,7 +729,7 @@ namespace TelviRel
                 Int32 dddTest;
                 bool isNum = Int32.TryParse(sSplit[0], out dddTest);
 
-                if (sSplit[0].Length == 4 & isNum)
+                if (sSplit[0].Length == 4 & isNum & sSplit.Length > 2)
                 {
                     log.Info(logLoc, "Folder crash detectado! --> " + sPath);
 

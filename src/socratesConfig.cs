@@ -350,15 +350,15 @@ namespace TelviRel
                                 }
                             }
 
-                            // Convert.ToInt16 accepts only -32768..32767, so "40000" throws an
-                            // OverflowException and aborts the rest of the load. An empty value
-                            // also throws.
+                            // Convert.ToInt32 takes timeouts in milliseconds above 32767, such as
+                            // 60000. An empty or non-numeric value throws and aborts the rest of
+                            // the load.
                             if (timeout_principal == -1 && xmlnode.Name == "timeout")
                             {
                                 // -1 is the "not read yet" sentinel, so a file value of -1 lets a
                                 // later timeout element replace it.
-                                timeout_principal = Convert.ToInt16(xmlnode.InnerText);
-                                timeout_socrates = Convert.ToInt16(xmlnode.InnerText);
+                                timeout_principal = Convert.ToInt32(xmlnode.InnerText);
+                                timeout_socrates = Convert.ToInt32(xmlnode.InnerText);
                             }
 
                             if (login_serviceName == "" && xmlnode.Name == "login_serviceName")
@@ -489,8 +489,8 @@ namespace TelviRel
 
                             if (xmlnode.Name == "timeout")
                             {
-                                timeout_principal = Convert.ToInt16(xmlnode.InnerText);
-                                timeout_socrates = Convert.ToInt16(xmlnode.InnerText);
+                                timeout_principal = Convert.ToInt32(xmlnode.InnerText);
+                                timeout_socrates = Convert.ToInt32(xmlnode.InnerText);
                             }
 
                             if (xmlnode.Name == "login_serviceName")

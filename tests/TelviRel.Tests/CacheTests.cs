@@ -29,6 +29,15 @@ namespace TelviRel.Tests
                 local.insertElement("title", "Simulador");
                 Assert.True(local.save());
                 Assert.Equal("Simulador", new loadLocalization("Data/localization.db").selectElements("title"));
+
+                File.WriteAllText("Data/localization.xml", "<locals><local key=\"lcAlumno\" value=\"Alumno\"/></locals>");
+                Assert.Equal("Alumno", new loadLocalization("Data/localization.xml").getSelectedLocalization("lcAlumno"));
+                Assert.Equal("false", new loadLocalization("Data/localization.xml").getSelectedLocalization("lcInstructor"));
+
+                SMKCOM.Encryption.WriteEncryptedFile("Simescar_Data/configuration/Application.xml",
+                    "<Params><Param key=\"language\" value=\"es\"/><Param key=\"language\" value=\"pt\"/></Params>");
+                Assert.Equal("es", new simApplication().selectElementsKeys("language"));
+                Assert.Equal("false", new simApplication().selectElementsKeys("country"));
             }
         }
     }

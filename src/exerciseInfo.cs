@@ -179,16 +179,11 @@ namespace TelviRel {
                                 WebClient client = new WebClient();
                                 bool downloadCompleted = false;
                                 Exception downloadError = null;
-                                long downloadBytesReceived = 0;
-                                long downloadTotalBytesToReceive = 0;
 
                                 DateTime startTime = DateTime.Now;
                                 DateTime lastLogTime = DateTime.MinValue;
 
                                 client.DownloadProgressChanged += (sender, e) => {
-                                    downloadBytesReceived = e.BytesReceived;
-                                    downloadTotalBytesToReceive = e.TotalBytesToReceive;
-
                                     TimeSpan elapsedTime = DateTime.Now - startTime;
                                     // Worked example: 3,145,728 bytes received after 2 s gives
                                     // 1,572,864 B/s, which is logged as 1.50 MB/s.

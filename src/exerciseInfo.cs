@@ -1,5 +1,4 @@
 using System;
-using System;
 using System.IO;
 using System.Xml;
 using SMKCOM;
@@ -89,7 +88,7 @@ namespace TelviRel {
                 log.Error(logLoc, "Error en procesado XML");
                 returnCode = "501";
                 returnMessage = "Error en procesado XML";
-                template = template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                     "<EXERCISE_INFO_RESPONSE>" +
                     "<RETURN_CODE>501</RETURN_CODE>" +
                     "<RETURN_MESSAGE>Error en procesado XML</RETURN_MESSAGE>" +
@@ -151,7 +150,7 @@ namespace TelviRel {
                                 // If the folder has no .tm file, the empty array throws. The outer
                                 // catch turns that into code 503. When several files match, the
                                 // order from GetFiles is not specified.
-                                NodeAux.InnerText = (tmFiles)[0];
+                                NodeAux.InnerText = tmFiles[0];
                                 mainNode.AppendChild(NodeAux.Clone());
                                 isNewTMFile = false;
                             }
@@ -290,7 +289,7 @@ namespace TelviRel {
                                 log.Error(logLoc, "Se ha producido un error al descargar el archivo de TM: " + e.Message + e.StackTrace);
                                 returnCode = "502";
                                 returnMessage = "Se ha producido un error al descargar el archivo de TM";
-                                template = template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                                template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                                     "<EXERCISE_INFO_RESPONSE>" +
                                     "<RETURN_CODE>502</RETURN_CODE>" +
                                     "<RETURN_MESSAGE>Se ha producido un error al descargar el archivo</RETURN_MESSAGE>" +
@@ -303,7 +302,7 @@ namespace TelviRel {
                         log.Error(logLoc, "Se ha producido un error en el procesado del archivo de TM: " + e.Message);
                         returnCode = "503";
                         returnMessage = "Se ha producido un error en el procesado del archivo de TM";
-                        template = template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                        template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                             "<EXERCISE_INFO_RESPONSE>" +
                             "<RETURN_CODE>503</RETURN_CODE>" +
                             "<RETURN_MESSAGE>Se ha producido un error en el procesado del archivo de TM</RETURN_MESSAGE>" +
@@ -439,7 +438,7 @@ namespace TelviRel {
                     log.Error(logLoc, "Se ha producido un error al consultar la configuración del ejercicio: " + e.Message);
                     returnCode = "505";
                     returnMessage = "Se ha producido un error al consultar la configuración del ejercicio";
-                    template = template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                    template = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                         "<EXERCISE_INFO_RESPONSE>" +
                         "<RETURN_CODE>505</RETURN_CODE>" +
                         "<RETURN_MESSAGE>Se ha producido un error al consultar la configuración del ejercicio:</RETURN_MESSAGE>" +

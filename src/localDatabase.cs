@@ -1416,7 +1416,7 @@ namespace TelviRel
         {
             string pseudoRename = "";
             string[] allfiles;
-            string ruta = @".\" + "Temp";
+            string ruta = @".\Temp";
             int status = -1;
             allfiles = Directory.GetFiles(ruta);
             foreach (var file in allfiles)
@@ -1433,11 +1433,11 @@ namespace TelviRel
                     // is logged and left in place.
                     switch (fileParts[0])
                     {
-                        case @".\" + "Temp" + "\\" + "replay":
+                        case @".\Temp\replay":
                             pseudoRename += ".smkrz";
                             status = 0;
                             break;
-                        case @".\" + "Temp" + "\\" + "telemetry":
+                        case @".\Temp\telemetry":
                             pseudoRename += ".smkt";
                             status = 0;
                             break;
@@ -2012,9 +2012,7 @@ namespace TelviRel
         /// </summary>
         public bool saveFreePracticeParams(string response)
         {
-            XmlDocument xmlDocResponse = new XmlDocument();
             bool resultado = false;
-            string autopasoAgendado;
             string sql_notscheduled = "";
             //Critico ejercicio del día agendado (scheduledExercise)
             try
@@ -2061,10 +2059,6 @@ namespace TelviRel
                     {
                         log.Error(logLoc, "Se ha producido un error al guardar la practica libre en la base de datos");
                     }
-                }
-                else
-                {
-                    autopasoAgendado = "false";
                 }
             }
             catch (Exception ex)
@@ -2135,9 +2129,7 @@ namespace TelviRel
         /// </summary>
         public bool saveCurrentSessionParams(string response)
         {
-            XmlDocument xmlDocResponse = new XmlDocument();
             bool resultado = false;
-            string autopasoAgendado;
             string sql_notscheduled = "";
 
             //Critico ejercicio del día agendado (scheduledExercise)
@@ -2185,10 +2177,6 @@ namespace TelviRel
                     {
                         log.Error(logLoc, "Se ha producido un error al guardar la practica libre en la base de datos");
                     }
-                }
-                else
-                {
-                    autopasoAgendado = "false";
                 }
             }
             catch (Exception ex)

@@ -149,7 +149,6 @@ namespace TelviRel
             log.Info(logLoc, "EMAIL INSTRUCTOR: " + INSTRUCTOR_EMAIL);
 
             // Añadir Student ID e Instructor ID al XML de salida (R2 R3 P1)
-            string xmlb64 = "";
            
             // Appends a new STUDENT_ID element rather than replacing one, so a request that
             // already has one would end up with two.

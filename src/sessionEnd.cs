@@ -196,7 +196,6 @@ namespace TelviRel
 
 
             // Comprobamos la bio y el instructor ID
-            string dvdserial = XML.getElement(request, "HWID");
             string sn = XML.getElement(request, "SERIAL_NUMBER");
 
             string stBio = XML.getElement(request, "ALUMN_BIO");
@@ -276,7 +275,7 @@ namespace TelviRel
                 XmlDocument stIDxmlDoc = new XmlDocument();
                 stIDxmlDoc.LoadXml(request);
                 XmlNode element = stIDxmlDoc.SelectSingleNode("SESSION_END_REQUEST");
-                XmlNode stID = (stIDxmlDoc.CreateNode(XmlNodeType.Element, "STUDENT_ID", null) as XmlNode);
+                XmlNode stID = stIDxmlDoc.CreateNode(XmlNodeType.Element, "STUDENT_ID", null);
                 stID.InnerText = stId;
                 element.AppendChild(stID.Clone());
 
@@ -300,13 +299,13 @@ namespace TelviRel
                         XmlDocument telemetryxmlDoc = new XmlDocument();
                         telemetryxmlDoc.LoadXml(request);
                         XmlNode element = telemetryxmlDoc.SelectSingleNode("SESSION_END_REQUEST");
-                        XmlNode telemetryElement = (telemetryxmlDoc.CreateNode(XmlNodeType.Element, "TELEMETRY", null) as XmlNode);
+                        XmlNode telemetryElement = telemetryxmlDoc.CreateNode(XmlNodeType.Element, "TELEMETRY", null);
                         // InnerText escapes the file content, so raw CSV containing '<' or '&'
                         // cannot break the request XML.
                         telemetryElement.InnerText = telemetry;
                         element.AppendChild(telemetryElement.Clone());
 
-                        XmlNode telemetryCksElement = (telemetryxmlDoc.CreateNode(XmlNodeType.Element, "TELEMETRY_CHECKSUM", null) as XmlNode);
+                        XmlNode telemetryCksElement = telemetryxmlDoc.CreateNode(XmlNodeType.Element, "TELEMETRY_CHECKSUM", null);
                         // The checksum is computed over the file on disk, not the string read
                         // above. The two match only if the file is not changed in between.
                         telemetryCksElement.InnerText = UTIL.CalculateMD5(".\\Temp\\telemetry_" + sessionId + ".smkt");
@@ -345,7 +344,7 @@ namespace TelviRel
                 XmlDocument pfTypeXML = new XmlDocument();
                 pfTypeXML.LoadXml(request);
                 XmlNode element = pfTypeXML.SelectSingleNode("SESSION_END_REQUEST");
-                XmlNode PFType = (pfTypeXML.CreateNode(XmlNodeType.Element, "PF_TYPE", null) as XmlNode);
+                XmlNode PFType = pfTypeXML.CreateNode(XmlNodeType.Element, "PF_TYPE", null);
                 PFType.InnerText = pfType;
                 element.AppendChild(PFType.Clone());
 

@@ -150,7 +150,6 @@ namespace TelviRel
                 {
                     log.Info(logLoc, "Procesamos el archivo: " + archivo);
 
-                    string sourceFilePath = directorio + @"""" + archivo;
                     if (File.GetLastWriteTime(archivo) < DateTime.Now.AddDays(-7)) {
                         File.Delete(archivo);
                         log.Info(logLoc, "Fichero " + archivo + " eliminado por tener mas de 7 días de antigüedad.");
@@ -435,7 +434,6 @@ namespace TelviRel
                     FileInfo fileInfo = new FileInfo(archivo);
 
                     String[] extensionSplit = archivo.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    String[] dd = archivo.Split(new string[] { "CloudServices\\" }, StringSplitOptions.RemoveEmptyEntries);
                     // A file without an extension has no second part, and is skipped
                     string ext = extensionSplit.Length > 1 ? extensionSplit[1] : "";
 

@@ -21,8 +21,7 @@ namespace TelviRel
         /// </summary>
         public socratesSOAP()
         {
-            string cs = cache.selectElements("softwareType");
-            config = new socratesConfig(cs);
+            config = new socratesConfig(cache.selectElements("softwareType"));
         }
 
         /// <summary>

@@ -43,15 +43,15 @@ namespace TelviRel
                 "<SERIAL_NUMBER>" + serialNumber + "</SERIAL_NUMBER>" +
                 "</DOWNLOAD_MANAGER_REQUEST>";
 
-            string xml;
+            string response;
             string fullResponse = string.Empty;
-            string xmlFake = string.Empty;
+            string xmlSoap = string.Empty;
 
             try
             {
                 string xslFile = config.dataDir_principal + "\\downloadManagerRequest.xsl";
 
-                xmlFake = SMKCOM.XML.buildSOAPMessage(requestXML, xslFile, "utf-8");
+                xmlSoap = SMKCOM.XML.buildSOAPMessage(requestXML, xslFile, "utf-8");
 
                 log.Info(logLoc, "Parseado toSOAP realizado");
 
@@ -66,18 +66,18 @@ namespace TelviRel
 
             try
             {
-                log.Info(logLoc, "Enviando request al servidor...: " + xmlFake);
+                log.Info(logLoc, "Enviando request al servidor...: " + xmlSoap);
                 stopW.Reset();
                 stopW.Start();
 
-                xml = SMKCOM.SOAP.performSOAPOperation(xmlFake, config.downloadManager_serviceName_socrates, config.endPoint_socrates, config.timeout_socrates);
+                response = SMKCOM.SOAP.performSOAPOperation(xmlSoap, config.downloadManager_serviceName_socrates, config.endPoint_socrates, config.timeout_socrates);
                 stopW.Stop();
 
-                log.Info(logLoc, "Respuesta del servidor: " + xml);
+                log.Info(logLoc, "Respuesta del servidor: " + response);
                 log.Info(logLoc, "Tiempo de respuesta del servidor: " + stopW.Elapsed.ToString());
 
-                returnCode = SMKCOM.XML.getElement(xml, "RETURN_CODE");
-                returnMessage = SMKCOM.XML.getElement(xml, "RETURN_MESSAGE");
+                returnCode = SMKCOM.XML.getElement(response, "RETURN_CODE");
+                returnMessage = SMKCOM.XML.getElement(response, "RETURN_MESSAGE");
 
                 log.Info(logLoc, "Se leen los datos recibidos del servidor");
                 log.Info(logLoc, "Return Code: " + returnCode);
@@ -94,9 +94,9 @@ namespace TelviRel
                     try
                     {
                         XmlDocument xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(xml);
+                        xmlDoc.LoadXml(response);
 
-                        if (this.xml.nodeExists(xml, "//DOWNLOAD_EXERCISES"))
+                        if (this.xml.nodeExists(response, "//DOWNLOAD_EXERCISES"))
                         {
                             XmlNodeList exercises = xmlDoc.GetElementsByTagName("EXERCISE");
                             foreach (XmlNode node in exercises)

@@ -46,7 +46,7 @@ namespace TelviRel {
             int exerciseType = -1;
             string[] tmFiles=null;
             string exFolderPath, exFilePath, exHashPath;
-            string exerciseHash, exerciseHash2;
+            string exerciseHash, exerciseHashSocrates;
             string PFExerciseType = "";
             bool isNewTMFile = false;
             int exerciseLastAgendado = 0;
@@ -112,7 +112,7 @@ namespace TelviRel {
                         database.connectDatabase();
 
                         //Se recupera el hash desde Socrates
-                        exerciseHash2 = db.getExerciseFileHash(exerciseID);
+                        exerciseHashSocrates = db.getExerciseFileHash(exerciseID);
 
                         database.closeDatabase();
                         log.Info(logLoc, "Buscando el directorio del ejercicio en: " + exFolderPath);
@@ -125,7 +125,7 @@ namespace TelviRel {
 
                             // Plain string equality is used, so any difference in whitespace or
                             // letter case in the stored .hash text forces a new download.
-                            if (exerciseHash2 != exerciseHash) {
+                            if (exerciseHashSocrates != exerciseHash) {
                                 log.Info(logLoc, "El hash del archivo local es diferente al de Socrates, se procede a borrar los datos locales");
                                 //Se eliminan los archivos relacionados con el ejercicio y se lanza la descarga del ejercicio de nuevo
                                 try {
@@ -229,7 +229,7 @@ namespace TelviRel {
                                     // The hash file is written only after the zip exists on disk,
                                     // so the next request compares against the hash of this
                                     // download.
-                                    File.WriteAllText(exHashPath, exerciseHash2);
+                                    File.WriteAllText(exHashPath, exerciseHashSocrates);
                                     log.Info(logLoc, "El archivo de hash se ha creado correctamente");
                                     try {
                                         // Extraction overwrites existing files silently. The
@@ -237,14 +237,14 @@ namespace TelviRel {
                                         // leaves a folder in place.
                                         // The archive is disposed whether the extraction succeeds
                                         // or throws, so the zip is not left open.
-                                        using (ZipFile ZipArchive = ZipFile.Read(exFilePath)) {
+                                        using (ZipFile zipFile = ZipFile.Read(exFilePath)) {
                                             Directory.CreateDirectory(exFolderPath);
                                             // The trailing separator stops a sibling folder from
                                             // passing the prefix test. For example, with the folder
                                             // C:\tm\12\, an entry "..\123\x" resolves to C:\tm\123\x,
                                             // which does not start with C:\tm\12\.
                                             string exFolderFullPath = Path.GetFullPath(exFolderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                                            foreach (ZipEntry entry in ZipArchive) {
+                                            foreach (ZipEntry entry in zipFile) {
                                                 string entryFullPath = Path.GetFullPath(Path.Combine(exFolderPath, entry.FileName));
                                                 // The second condition accepts an entry that resolves
                                                 // to the exercise folder itself. Any other path
@@ -332,9 +332,9 @@ namespace TelviRel {
                             if (value != "false" && value != "")
                                 node += "<" + name + ">" + System.Security.SecurityElement.Escape(value) + "</" + name + ">";
                         }
-                        XmlDocumentFragment fragment2 = xmlTemplate.CreateDocumentFragment();
-                        fragment2.InnerXml = node;
-                        xmlTemplate.DocumentElement.SelectSingleNode("EXERCISE_CONFIG").AppendChild(fragment2);
+                        XmlDocumentFragment fragment = xmlTemplate.CreateDocumentFragment();
+                        fragment.InnerXml = node;
+                        xmlTemplate.DocumentElement.SelectSingleNode("EXERCISE_CONFIG").AppendChild(fragment);
                         database.closeDatabase();
                     } else {
                         database.connectDatabase();
@@ -404,10 +404,10 @@ namespace TelviRel {
                         log.Info(logLoc, "Puntos " + dataReader[1]?.ToString());
                     }
 
-                    XmlDocumentFragment fragment3 = xmlTemplate.CreateDocumentFragment();
-                    fragment3.InnerXml = nodeXML;
+                    XmlDocumentFragment infractionsFragment = xmlTemplate.CreateDocumentFragment();
+                    infractionsFragment.InnerXml = nodeXML;
                     log.Info(logLoc, "Nodo: " + nodeXML);
-                    xmlTemplate.DocumentElement.SelectSingleNode("EXERCISE_INFRACTIONS").AppendChild(fragment3);
+                    xmlTemplate.DocumentElement.SelectSingleNode("EXERCISE_INFRACTIONS").AppendChild(infractionsFragment);
                     database.closeDatabase();
 
                     database.connectDatabase();
@@ -428,10 +428,10 @@ namespace TelviRel {
                         log.Info(logLoc, "Puntos Inicio Seguridad " + pointsReader[1]?.ToString());
                     }
 
-                    XmlDocumentFragment fragment4 = xmlTemplate.CreateDocumentFragment();
-                    fragment4.InnerXml = nodePointsXML;
+                    XmlDocumentFragment pointsFragment = xmlTemplate.CreateDocumentFragment();
+                    pointsFragment.InnerXml = nodePointsXML;
                     log.Info(logLoc, "Nodo: " + nodePointsXML);
-                    xmlTemplate.DocumentElement.SelectSingleNode("EXERCISE_POINTS").AppendChild(fragment4);
+                    xmlTemplate.DocumentElement.SelectSingleNode("EXERCISE_POINTS").AppendChild(pointsFragment);
                     database.closeDatabase();
 
                 } catch (Exception e) {

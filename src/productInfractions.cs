@@ -24,7 +24,7 @@ namespace TelviRel
 			string returnCode = "";
 			string returnMessage = "";
 
-            int sw = Convert.ToInt16(SMKCOM.XML.getElement(request, "SW_TYPE"));
+            int swType = Convert.ToInt16(SMKCOM.XML.getElement(request, "SW_TYPE"));
 			string productModel = SMKCOM.XML.getElement(request, "PRODUCT_MODEL");
 			string country = SMKCOM.XML.getElement(request, "COUNTRY");
 			string language = SMKCOM.XML.getElement(request, "LANGUAGE");

@@ -165,9 +165,9 @@ namespace TelviRel
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(request);
                 XmlNode sessionBegin = doc.SelectSingleNode("SESSION_BEGIN_REQUEST");
-                XmlNode nodoSttID = doc.CreateNode(XmlNodeType.Element, "STUDENT_ID", null);
-                nodoSttID.InnerText = STUDENT_ID;
-                sessionBegin.AppendChild(nodoSttID.Clone());
+                XmlNode nodoStudentID = doc.CreateNode(XmlNodeType.Element, "STUDENT_ID", null);
+                nodoStudentID.InnerText = STUDENT_ID;
+                sessionBegin.AppendChild(nodoStudentID.Clone());
                 request = doc.OuterXml;
             }
 
@@ -297,9 +297,9 @@ namespace TelviRel
                 // The lambda captures the request and response variables, not their current
                 // values. Later reassignments on this thread, such as the offline response, can be
                 // seen by the thread if it has not started yet.
-                Thread tLogin = new Thread(() => sendToSocrates(request, response));
-                tLogin.IsBackground = true;
-                tLogin.Start();
+                Thread socratesExecution = new Thread(() => sendToSocrates(request, response));
+                socratesExecution.IsBackground = true;
+                socratesExecution.Start();
             }
 
             try

@@ -275,9 +275,9 @@ namespace TelviRel
                 XmlDocument stIDxmlDoc = new XmlDocument();
                 stIDxmlDoc.LoadXml(request);
                 XmlNode element = stIDxmlDoc.SelectSingleNode("SESSION_END_REQUEST");
-                XmlNode stID = stIDxmlDoc.CreateNode(XmlNodeType.Element, "STUDENT_ID", null);
-                stID.InnerText = stId;
-                element.AppendChild(stID.Clone());
+                XmlNode stIdNode = stIDxmlDoc.CreateNode(XmlNodeType.Element, "STUDENT_ID", null);
+                stIdNode.InnerText = stId;
+                element.AppendChild(stIdNode.Clone());
 
                 request = stIDxmlDoc.OuterXml;
             }

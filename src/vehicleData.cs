@@ -44,8 +44,8 @@ namespace TelviRel {
             {
                 // The XSL in the main data directory turns the plain request into the SOAP
                 // envelope.
-                string __xsl = config.dataDir_principal + "\\vehicleDataRequest.xsl";
-                XML_SOAP = SMKCOM.XML.buildSOAPMessage(request, __xsl, "utf-8");
+                string xslFile = config.dataDir_principal + "\\vehicleDataRequest.xsl";
+                XML_SOAP = SMKCOM.XML.buildSOAPMessage(request, xslFile, "utf-8");
                 log.Info(logLoc, "Parseado toSOAP realizado");
             }
             catch (Exception e)

@@ -1605,17 +1605,17 @@ namespace TelviRel
                 i++;
                 exerciseList = "";
                 sql = "select id,nombre,descripcion,tipo,calificacion,tm_file,tm_file_hash from ejercicios where idCurso=" + reader[0];
-                SqliteDataReader reader_units = SMKCOM.database.executeSelect(sql);
-                while (reader_units.Read())
+                SqliteDataReader reader_exercises = SMKCOM.database.executeSelect(sql);
+                while (reader_exercises.Read())
                 {
                     exerciseList += "<EXERCISE xsi:type=\"tns: exerciseCoursed\">" +
-                            "<EXERCISE_ID xsi:type=\"xsd:int\">" + reader_units[0] + "</EXERCISE_ID>" +
-                            "<EXERCISE_NAME xsi:type=\"xsd:string\">" + reader_units[1] + "</EXERCISE_NAME>" +
-                            "<EXERCISE_DESCRIPTION xsi:type=\"xsd:string\">" + reader_units[2] + "</EXERCISE_DESCRIPTION>" +
-                            "<EXERCISE_TYPE xsi:type=\"xsd:int\">" + reader_units[3] + "</EXERCISE_TYPE>" +
-                            "<EXERCISE_CALIFICATION xsi:type=\"xsd:int\">" + reader_units[4] + "</EXERCISE_CALIFICATION>" +
-                            "<EXERCISE_TMFILE xsi:type=\"xsd:string\">" + reader_units[5] + "</EXERCISE_TMFILE>" +
-                            "<EXERCISE_TMFILE_HASH xsi:type=\"xsd:string\">" + reader_units[6] + "</EXERCISE_TMFILE_HASH>" +
+                            "<EXERCISE_ID xsi:type=\"xsd:int\">" + reader_exercises[0] + "</EXERCISE_ID>" +
+                            "<EXERCISE_NAME xsi:type=\"xsd:string\">" + reader_exercises[1] + "</EXERCISE_NAME>" +
+                            "<EXERCISE_DESCRIPTION xsi:type=\"xsd:string\">" + reader_exercises[2] + "</EXERCISE_DESCRIPTION>" +
+                            "<EXERCISE_TYPE xsi:type=\"xsd:int\">" + reader_exercises[3] + "</EXERCISE_TYPE>" +
+                            "<EXERCISE_CALIFICATION xsi:type=\"xsd:int\">" + reader_exercises[4] + "</EXERCISE_CALIFICATION>" +
+                            "<EXERCISE_TMFILE xsi:type=\"xsd:string\">" + reader_exercises[5] + "</EXERCISE_TMFILE>" +
+                            "<EXERCISE_TMFILE_HASH xsi:type=\"xsd:string\">" + reader_exercises[6] + "</EXERCISE_TMFILE_HASH>" +
                             "</EXERCISE>";
                 }
 
@@ -1694,7 +1694,7 @@ namespace TelviRel
                     //datos de ejercicio
                     int idEjercicio = -1;
                     int tipo = -1;
-                    int codificacion = -1;
+                    int calificacion = -1;
                     string nombreEjercicio = "";
                     string descripcionEjercicio = "";
                     string tmFile = "";
@@ -1746,7 +1746,7 @@ namespace TelviRel
                                     descripcionEjercicio = exerciseNode.ChildNodes[2].InnerXml;
                                     descripcionEjercicio = descripcionEjercicio.Replace("'", "''");
                                     tipo = Convert.ToInt16(exerciseNode.ChildNodes[3].InnerXml);
-                                    codificacion = Convert.ToInt16(exerciseNode.ChildNodes[4].InnerXml);
+                                    calificacion = Convert.ToInt16(exerciseNode.ChildNodes[4].InnerXml);
                                     //Si el ejercicio es evaluador se parsean los datos
                                     if (tipo == 1)
                                     {
@@ -1833,8 +1833,8 @@ namespace TelviRel
                                     //Agrego el ejercicio a la base de datos
                                     sqlEjercicios = "delete from ejercicios where id=" + idEjercicio.ToString() + "; " +
                                         "insert or replace into ejercicios (id,idCurso,nombre,descripcion,Tipo,Calificacion,tm_file,tm_file_hash,eficiencia_points,seguridad_points,pf_type) " +
-                                        "values (" + idEjercicio.ToString() + "," + idCurso.ToString() + ",'" + nombreEjercicio + "','" + descripcionEjercicio + "'," + tipo.ToString() + ", " + codificacion.ToString() + ",'" + tmFile + "','" + tmFileHash + "','" + eficienciaInicial + "','" + seguridadInicial + "','" + pfType + "'); " +
-                                        "update ejercicios set idCurso=" + idCurso.ToString() + ", nombre='" + nombreEjercicio + "', descripcion='" + descripcionEjercicio + "', tipo=" + tipo.ToString() + ", calificacion=" + codificacion.ToString() + ", tm_file='" + tmFile + "', tm_file_hash='" + tmFileHash + "', eficiencia_points='" + eficienciaInicial + "', seguridad_points='" + seguridadInicial + "', pf_type='" + pfType + "' where id=" + idEjercicio.ToString() + ";";
+                                        "values (" + idEjercicio.ToString() + "," + idCurso.ToString() + ",'" + nombreEjercicio + "','" + descripcionEjercicio + "'," + tipo.ToString() + ", " + calificacion.ToString() + ",'" + tmFile + "','" + tmFileHash + "','" + eficienciaInicial + "','" + seguridadInicial + "','" + pfType + "'); " +
+                                        "update ejercicios set idCurso=" + idCurso.ToString() + ", nombre='" + nombreEjercicio + "', descripcion='" + descripcionEjercicio + "', tipo=" + tipo.ToString() + ", calificacion=" + calificacion.ToString() + ", tm_file='" + tmFile + "', tm_file_hash='" + tmFileHash + "', eficiencia_points='" + eficienciaInicial + "', seguridad_points='" + seguridadInicial + "', pf_type='" + pfType + "' where id=" + idEjercicio.ToString() + ";";
 
                                     if (SMKCOM.database.execQuery(sqlEjercicios))
                                     {
@@ -1863,17 +1863,17 @@ namespace TelviRel
                                         //Para las calificacions obtenemos cada infracción y la puntuación
                                         if (exerciseChildNode.Name == "EXERCISE_INFRACTIONS")
                                         {
-                                            foreach (XmlNode exerciseConfigNode in exerciseChildNode.ChildNodes)
+                                            foreach (XmlNode infractionNode in exerciseChildNode.ChildNodes)
                                             {
                                                 try
                                                 {
-                                                    exerciseConfig = exerciseConfig + "insert into ejerciciosInfractions (idEjercicio, id_infraction, points) values (" + idEjercicio.ToString() + ",'" + sqlText(exerciseConfigNode.ChildNodes[0].InnerXml) + "','" + sqlText(exerciseConfigNode.ChildNodes[1].InnerXml) + "');";
+                                                    exerciseConfig = exerciseConfig + "insert into ejerciciosInfractions (idEjercicio, id_infraction, points) values (" + idEjercicio.ToString() + ",'" + sqlText(infractionNode.ChildNodes[0].InnerXml) + "','" + sqlText(infractionNode.ChildNodes[1].InnerXml) + "');";
                                                 }
                                                 catch
                                                 {
                                                     // An infraction with no points child is stored with
                                                     // 0 points.
-                                                    exerciseConfig = exerciseConfig + "insert into ejerciciosInfractions (idEjercicio, id_infraction, points) values (" + idEjercicio.ToString() + ",'" + sqlText(exerciseConfigNode.ChildNodes[0].InnerXml) + "','0');";
+                                                    exerciseConfig = exerciseConfig + "insert into ejerciciosInfractions (idEjercicio, id_infraction, points) values (" + idEjercicio.ToString() + ",'" + sqlText(infractionNode.ChildNodes[0].InnerXml) + "','0');";
                                                 }
                                             }
                                         }
@@ -1925,11 +1925,11 @@ namespace TelviRel
 
                     //Recorremos el XML
                     XmlNodeList scheduledExercise = xmlDocResponse.GetElementsByTagName("SCHEDULED_EXERCISE");
-                    foreach (XmlNode exerciseConfig in scheduledExercise)
+                    foreach (XmlNode scheduledNode in scheduledExercise)
                     {
                         // Assumes EXERCISE_CONFIG is the second child of SCHEDULED_EXERCISE. Its
                         // non-empty children become free_practice name/value rows.
-                        foreach (XmlNode exerciseChild in exerciseConfig.ChildNodes[1])
+                        foreach (XmlNode exerciseChild in scheduledNode.ChildNodes[1])
                         {
                             if (exerciseChild.InnerXml != "false" && exerciseChild.InnerXml != "")
                             {

@@ -340,8 +340,8 @@ namespace TelviRel
                 foreach (String archivo in archivos)
                 {
                     String[] extensionSplit = archivo.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    String[] dd = archivo.Split(new string[] { "CloudServices\\" }, StringSplitOptions.RemoveEmptyEntries);
-                    String[] nameFile = dd[1].Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                    String[] pathParts = archivo.Split(new string[] { "CloudServices\\" }, StringSplitOptions.RemoveEmptyEntries);
+                    String[] nameFile = pathParts[1].Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                     string extension = extensionSplit[1];
 
                     if (typeConsolidate == extension)
@@ -352,9 +352,9 @@ namespace TelviRel
 
                             if (File.GetLastWriteTime(archivo) < DateTime.Now.AddHours(-1))
                             {
-                                string moveExtension = dd[0] + @"\CloudServices" + @"\" + wmi.hwid + "_" + nameFile[0] + ".csLog";
-                                File.Move(archivo, moveExtension);
-                                log.InfoBatch(logLoc, "Renombrado archivo a : " + moveExtension);
+                                string movedFile = pathParts[0] + @"\CloudServices" + @"\" + wmi.hwid + "_" + nameFile[0] + ".csLog";
+                                File.Move(archivo, movedFile);
+                                log.InfoBatch(logLoc, "Renombrado archivo a : " + movedFile);
                             }
 
                         }
@@ -602,7 +602,7 @@ namespace TelviRel
                         stopW.Reset();
                         stopW.Start();
 
-                        int sentKiloBytes = 0;
+                        int sentBytes = 0;
 
                         while (sent < buffer.Length)
                         {
@@ -614,7 +614,7 @@ namespace TelviRel
                             
                             log.Info(logLoc, "1");
 
-                            sentKiloBytes += chunk;
+                            sentBytes += chunk;
                             
                             log.Info(logLoc, "2");
 
@@ -624,11 +624,11 @@ namespace TelviRel
 
                             if (stopW.Elapsed.TotalSeconds > 1)
                             {
-                                double avgSpeed = (sentKiloBytes / 1024) / stopW.Elapsed.TotalSeconds;
+                                double avgSpeed = (sentBytes / 1024) / stopW.Elapsed.TotalSeconds;
                                 log.Info(logLoc, "4");
                                 log.Info(logLoc, "Enviando " + fileName + ": " + (sent / 1024).ToString() + "/" + (buffer.Length / 1024).ToString() + " (" + avgSpeed.ToString("0.00") + " Kb/seg)");
 
-                                sentKiloBytes = 0;
+                                sentBytes = 0;
 
                                 stopW.Reset();
                                 stopW.Start();
@@ -724,8 +724,8 @@ namespace TelviRel
                 int last = split.Length - 1;
                 
                 string[] sSplit = split[last].Split(new Char[] { '-' });
-                Int32 dddTest;
-                bool isNum = Int32.TryParse(sSplit[0], out dddTest);
+                Int32 year;
+                bool isNum = Int32.TryParse(sSplit[0], out year);
 
                 if (sSplit[0].Length == 4 & isNum & sSplit.Length > 2)
                 {

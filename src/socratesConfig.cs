@@ -308,10 +308,10 @@ namespace TelviRel
                     // nothing carries over between files.
                     configXML.Load(pathXML);
                     // Every <config> element anywhere in the file is scanned, in document order.
-                    XmlNodeList configNode = configXML.GetElementsByTagName("config");
-                    foreach (XmlNode list in configNode)
+                    XmlNodeList configNodes = configXML.GetElementsByTagName("config");
+                    foreach (XmlNode configNode in configNodes)
                     {
-                        foreach (XmlNode xmlnode in list.ChildNodes)
+                        foreach (XmlNode xmlnode in configNode.ChildNodes)
                         {
                             // In socrates.xml the first non-empty value wins. An empty element
                             // leaves the field "", so a later element with the same name can still
@@ -468,10 +468,10 @@ namespace TelviRel
                     // when it is empty. For example, <endPoint/> blanks the endpoint that
                     // socrates.xml set.
                     configXML.Load(pathXML_local);
-                    XmlNodeList configNode = configXML.GetElementsByTagName("config");
-                    foreach (XmlNode list in configNode)
+                    XmlNodeList configNodes = configXML.GetElementsByTagName("config");
+                    foreach (XmlNode configNode in configNodes)
                     {
-                        foreach (XmlNode xmlnode in list.ChildNodes)
+                        foreach (XmlNode xmlnode in configNode.ChildNodes)
                         {
                             // dataDir, socDKURL, socDKforced and the FTP binary and keep-alive
                             // flags are not read from the local file. Those values come only from
@@ -571,10 +571,10 @@ namespace TelviRel
                 if (File.Exists(pathXMLLogs))
                 {
                     configXML.Load(pathXMLLogs);
-                    XmlNodeList configNode = configXML.GetElementsByTagName("config");
-                    foreach (XmlNode list in configNode)
+                    XmlNodeList configNodes = configXML.GetElementsByTagName("config");
+                    foreach (XmlNode configNode in configNodes)
                     {
-                        foreach (XmlNode xmlnode in list.ChildNodes)
+                        foreach (XmlNode xmlnode in configNode.ChildNodes)
                         {
 
                             // Same first-non-empty-wins rule as socrates.xml. Only

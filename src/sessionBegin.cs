@@ -148,7 +148,7 @@ namespace TelviRel
             log.Info(logLoc, "EMAIL ALUMNO: " + STUDENT_EMAIL);
             log.Info(logLoc, "EMAIL INSTRUCTOR: " + INSTRUCTOR_EMAIL);
 
-            // Añadir Student ID e Instructor ID al XML de salida (R2 R3 P1)
+            // Añadir Student ID e Instructor ID al XML de salida
            
             // Appends a new STUDENT_ID element rather than replacing one, so a request that
             // already has one would end up with two.

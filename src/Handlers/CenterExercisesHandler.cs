@@ -48,7 +48,7 @@ namespace TelviRel.Handlers
                 return BuildError("504", "Sin conexión al servidor");
             }
 
-            // 6.2) Convertir la cadena retornada en un JObject (se asume que viene en el mismo envelope)
+            // Convertir la cadena retornada en un JObject (se asume que viene en el mismo envelope)
             JObject serverJson;
             try
             {
@@ -62,7 +62,7 @@ namespace TelviRel.Handlers
                 return BuildError("502", "Respuesta servidor corrupta");
             }
 
-            // 6.3) Escribir esa respuesta completa en “savedCenterExercises.json”
+            // Escribir esa respuesta completa en “savedCenterExercises.json”
             //      Para evitar errores de ruta, combinamos con la carpeta de trabajo actual
             try
             {

@@ -48,7 +48,7 @@ namespace TelviRel.Handlers
                 return BuildError("504", "Sin conexión al servidor");
             }
 
-            // 6.2) Convertir la cadena retornada en un JObject (asumiendo que viene el mismo envelope)
+            // Convertir la cadena retornada en un JObject (asumiendo que viene el mismo envelope)
             JObject serverJson;
             try
             {
@@ -61,7 +61,7 @@ namespace TelviRel.Handlers
                 return BuildError("502", "Respuesta servidor corrupta");
             }
 
-            // 6.3) Escribir esa respuesta completa en “savedCenterStudents.json”
+            // Escribir esa respuesta completa en “savedCenterStudents.json”
             try
             {
                 // Built under the current working directory.
